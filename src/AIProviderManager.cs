@@ -144,8 +144,8 @@ namespace LanviTro
             
             // sync context level with settings
             GameContextBuilder.currentLevel = LanviTroSettings.AIContextLevel == 2
-                ? GameContextBuilder.ContextLevel.Detailed
-                : GameContextBuilder.ContextLevel.Basic;
+                ? GameContextBuilder.ContextLevel.Full
+                : GameContextBuilder.ContextLevel.Compact;
             
             // 告知 AI 弹幕发言人是谁，需生成符合该身份性格的留言
             string viewShortId = viewer?.ShortId ?? "#000";
@@ -255,7 +255,7 @@ namespace LanviTro
                                     {
                                         // Generated speakers have no short ID; it is stored as an
                                         // empty string when the message is built.
-                                        speakerName = UsernameGenerator.GenerateUsernameThreadSafe(out _, random);
+                                        speakerName = UsernameGenerator.GenerateUsernameThreadSafe(out Color _, random);
                                         speakerShortId = null;
                                         previousSpeaker = speakerName;
                                     }

@@ -192,7 +192,7 @@ namespace LanviTro
             // Without a pool, for example before a world is loaded, a fresh name is generated each
             // call. The colour that UsernameGenerator outputs is discarded, and the identity is
             // marked regular with the fixed role "viewer".
-            return new ViewerIdentity(UsernameGenerator.GenerateUsername(out _, null), "viewer", regular: true);
+            return new ViewerIdentity(UsernameGenerator.GenerateUsername(out _, null), "viewer", isTransient: false);
         }
 
         /// <summary>

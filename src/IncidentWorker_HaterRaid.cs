@@ -80,14 +80,14 @@ namespace LanviTro
             {
                 LiveChatGameComponent.Instance.AddMessage(new ChatMessage(
                     "系统", "[!] " + raiderCount + "个黑粉组成袭击队！喊着「" + taunt + "」",
-                    new UnityEngine.Color(1f, 0.3f, 0.3f), messageType: "Event"));
+                    new UnityEngine.Color(1f, 0.3f, 0.3f), category: "Event"));
                 // Five chat reactions are posted, two more than the fan incidents post.
                 for (int i = 0; i < 5; i++)
                 {
                     string lines = Rand.Element("保护主播！", "黑粉滚粗！", "报警了！", "主播快跑", "弹幕护体！");
                     string usr = UsernameGenerator.GenerateUsername(out _);
                     LiveChatGameComponent.Instance.AddMessage(new ChatMessage(usr, lines,
-                        new UnityEngine.Color(0.8f, 0.8f, 0.8f), messageType: "Exclaim"));
+                        new UnityEngine.Color(0.8f, 0.8f, 0.8f), category: "Exclaim"));
                 }
             }
 

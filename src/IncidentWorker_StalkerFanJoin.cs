@@ -26,7 +26,7 @@ namespace LanviTro
             ViewerIdentity viewer = null;
             if (pool != null)
             {
-                viewer = pool.PickViewer(excludePlayer: false, includeNonSparkles: true);
+                viewer = pool.PickViewer(false, true);
                 if (viewer != null) viewerName = viewer.name;
             }
 
@@ -59,13 +59,13 @@ namespace LanviTro
             {
                 LiveChatGameComponent.Instance.AddMessage(new ChatMessage(
                     "系统", "[!] " + viewerName + "找到了主播的殖民地...但好像有点不对劲。真实身份：" + rimworldName,
-                    new UnityEngine.Color(1f, 0.6f, 0.3f), messageType: "Event"));
+                    new UnityEngine.Color(1f, 0.6f, 0.3f), category: "Event"));
                 for (int i = 0; i < 3; i++)
                 {
                     string lines = Rand.Element("这个观众有点可怕...", "私生饭？！", "主播快跑", "我感觉到危险了", "这个人的眼神不太对");
                     string usr = UsernameGenerator.GenerateUsername(out _);
                     LiveChatGameComponent.Instance.AddMessage(new ChatMessage(usr, lines,
-                        new UnityEngine.Color(0.9f, 0.7f, 0.5f), messageType: "Exclaim"));
+                        new UnityEngine.Color(0.9f, 0.7f, 0.5f), category: "Exclaim"));
                 }
             }
 

@@ -23,7 +23,7 @@ namespace LanviTro
             ViewerIdentity viewer = null;
             if (pool != null)
             {
-                viewer = pool.PickViewer(excludePlayer: false, includeNonSparkles: true);
+                viewer = pool.PickViewer(false, true);
                 if (viewer != null) viewerName = viewer.name;
             }
 
@@ -85,13 +85,13 @@ namespace LanviTro
             {
                 LiveChatGameComponent.Instance.AddMessage(new ChatMessage(
                     "系统", "[!] " + viewerName + " 是主播的铁粉！真实身份：" + rimworldName + "，带着一身好装备加入殖民地！",
-                    new UnityEngine.Color(0.3f, 1f, 0.5f), messageType: "Event"));
+                    new UnityEngine.Color(0.3f, 1f, 0.5f), category: "Event"));
                 for (int i = 0; i < 3; i++)
                 {
                     string lines = Rand.Element("铁粉来了！", "这个观众太忠诚了", "主播终于被认可了", "这才是真爱粉", "欢迎铁粉！");
                     string usr = UsernameGenerator.GenerateUsername(out _);
                     LiveChatGameComponent.Instance.AddMessage(new ChatMessage(usr, lines,
-                        new UnityEngine.Color(0.6f, 0.8f, 0.6f), messageType: "Praise"));
+                        new UnityEngine.Color(0.6f, 0.8f, 0.6f), category: "Praise"));
                 }
             }
 

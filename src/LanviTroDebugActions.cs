@@ -82,8 +82,8 @@ namespace LanviTro
                 // Tints white 30% of the way toward gold: (1, 1, 1) and (1, 0.85, 0.2) give (1,
                 // 0.955, 0.76).
                 var color = Color.Lerp(Color.white, new Color(1f, 0.85f, 0.2f), 0.3f);
-                comp.AddMessage(new ChatMessage(viewer.name, msg, color, isViewerComment: false,
-                    viewerId: viewer.ShortId, branch: "Exclaim"));
+                comp.AddMessage(new ChatMessage(viewer.name, msg, color, isAI: false,
+                    viewerId: viewer.ShortId, category: "Exclaim"));
                 Messages.Message($"LanviTro: Sent local message as {viewer.name} ({viewer.ShortId})", 
                     MessageTypeDefOf.PositiveEvent, true);
             }

@@ -644,7 +644,7 @@ namespace LanviTro
                     string avatarName = UsernameGenerator.GenerateUsername(out avatarColor);
                     // The reply color is an even blend of the avatar color and the category color.
                     Color replyColor = Color.Lerp(avatarColor, LiveChatGameComponent.GetCategoryColor(category), 0.5f);
-                    var reply = new ChatMessage(avatarName, replyText, replyColor, isRead: false, isPlayer: false, category: category);
+                    var reply = new ChatMessage(avatarName, replyText, replyColor, isPlayer: false, category: category);
                     LiveChatGameComponent.Instance.AddMessage(reply);
                 }
             }

@@ -25,7 +25,7 @@ namespace LanviTro
                 return mgr.display.Position;
             
             var displays = map.listerThings.ThingsOfDef(
-                DefDatabase<ThingDef>.Named("LanviTro_LivestreamDisplay"));
+                DefDatabase<ThingDef>.GetNamed("LanviTro_LivestreamDisplay"));
             if (displays.Count > 0)
                 return displays[0].Position;
             
@@ -57,7 +57,7 @@ namespace LanviTro
                 return mgr.display.Position;
             
             var displays = map.listerThings.ThingsOfDef(
-                DefDatabase<ThingDef>.Named("LanviTro_LivestreamDisplay"));
+                DefDatabase<ThingDef>.GetNamed("LanviTro_LivestreamDisplay"));
             if (displays.Count > 0)
                 return displays[0].Position;
             

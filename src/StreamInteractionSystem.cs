@@ -222,7 +222,7 @@ namespace LanviTro
             var pool = ViewerPoolWorldComponent.Instance;
             if (pool == null) return;
 
-            var viewer = pool.PickViewer(preferMember: false, includeRegulars: false);
+            var viewer = pool.PickViewer(false, false);
             if (viewer == null) return;
 
             DevActions.TriggerOnCallEvent(viewer.name, viewer);
@@ -316,12 +316,7 @@ namespace LanviTro
                     "系统",
                     $"[礼物] {topViewer.name}{topViewer.GetRankLabel()} 给主播送来了{giftMessage}！收获{giftSilver}银币",
                     new Color(1f, 0.85f, 0.2f),
-                    isDoro: false,
-                    isForbidden: false,
-                    replyTo: null,
-                    messageType: "Event",
-                    isSuperChat: false,
-                    superChatAmount: null
+                    category: "Event"
                 ));
             }
         }
@@ -366,12 +361,7 @@ namespace LanviTro
                  "系统",
                  "[公告] " + message,
                  isPositive ? new Color(0.5f, 1f, 0.5f) : new Color(1f, 0.6f, 0.4f),
-                 isDoro: false,
-                 isForbidden: false,
-                 replyTo: null,
-                 messageType: "Event",
-                 isSuperChat: false,
-                 superChatAmount: null
+                 category: "Event"
              ));
 
             // Supportive lines add 5 favor and negative ones remove 3, so repeated events tend to
@@ -412,12 +402,7 @@ namespace LanviTro
                 "系统",
                 $"[举报] {victim.name}{victim.GetRankLabel()} 举报了直播间！理由：{report}",
                 new Color(1f, 0.4f, 0.4f),
-                isDoro: false,
-                isForbidden: false,
-                replyTo: null,
-                messageType: "Event",
-                isSuperChat: false,
-                superChatAmount: null
+                category: "Event"
             ));
             // Heat drops by 0.15 only when the audience simulator exists; the chat line and favor
             // loss still happen without it.
@@ -482,12 +467,7 @@ namespace LanviTro
                 "系统",
                 $"[脱粉] {fan.name}{fan.GetRankLabel()} 宣布脱粉！理由：{reason}",
                 new Color(1f, 0.3f, 0.3f),
-                isDoro: false,
-                isForbidden: false,
-                replyTo: null,
-                messageType: "Event",
-                isSuperChat: false,
-                superChatAmount: null
+                category: "Event"
             ));
 
             // 带走银币（从地面真的扣除）
@@ -521,12 +501,7 @@ namespace LanviTro
                             "系统",
                             $"[退货] {fan.name} 退货带走了 {removed} 银币！",
                             new Color(1f, 0.5f, 0.3f),
-                            isDoro: false,
-                            isForbidden: false,
-                            replyTo: null,
-                            messageType: "Event",
-                            isSuperChat: false,
-                            superChatAmount: null
+                            category: "Event"
                         ));
                     }
                 }
@@ -596,12 +571,7 @@ namespace LanviTro
                  "系统",
                  "[破坏] " + result,
                  new Color(1f, 0.3f, 0.4f),
-                 isDoro: false,
-                 isForbidden: false,
-                 replyTo: null,
-                 messageType: "Event",
-                 isSuperChat: false,
-                 superChatAmount: null
+                 category: "Event"
              ));
 
             // 模拟观众愤怒评论
@@ -863,12 +833,7 @@ namespace LanviTro
                      "系统",
                      $"[抽奖] 弹幕抽奖开始！奖品: {lotteryItem} x{itemCount}，发送弹幕参与！{durationSeconds}秒后开奖",
                      new Color(1f, 0.8f, 0.2f),
-                     isDoro: false,
-                     isForbidden: false,
-                     replyTo: null,
-                     messageType: "Event",
-                     isSuperChat: false,
-                     superChatAmount: null
+                     category: "Event"
                  ));
 
                 // Chat spam mode runs for the same number of seconds as the lottery, giving the
@@ -909,12 +874,7 @@ namespace LanviTro
                      "系统",
                      "开奖失败...没有人参与抽奖",
                      new Color(0.6f, 0.6f, 0.6f),
-                     isDoro: false,
-                     isForbidden: false,
-                     replyTo: null,
-                     messageType: "Event",
-                     isSuperChat: false,
-                     superChatAmount: null
+                     category: "Event"
                  ));
                 return;
             }
@@ -933,12 +893,7 @@ namespace LanviTro
                     "系统",
                     $"[中奖] 恭喜 {winner} 中奖！获得 {lotteryItem}！",
                     new Color(1f, 0.85f, 0.2f),
-                    isDoro: false,
-                    isForbidden: false,
-                    replyTo: null,
-                    messageType: "Event",
-                    isSuperChat: false,
-                    superChatAmount: null
+                    category: "Event"
                 ));
 
                 // 中奖观众获得好感

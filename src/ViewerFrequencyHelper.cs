@@ -76,7 +76,7 @@ namespace LanviTro
             return Mathf.RoundToInt(baseTime * 60f);
         }
 
-        public static Color GetColor(ViewerFrequency freq)
+        public static Color GetColor(this ViewerFrequency freq)
         {
             switch (freq)
             {
@@ -88,7 +88,7 @@ namespace LanviTro
             }
         }
 
-        public static string ToLabel(ViewerFrequency freq)
+        public static string ToLabel(this ViewerFrequency freq)
         {
             switch (freq)
             {

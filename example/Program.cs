@@ -1,0 +1,70 @@
+/*
+ * Reads commands from standard input, one per line, and prints what the mod produced:
+ *   tick N | settings | chat | click LABEL | type TEXT | gizmo LABEL | incident DEFNAME
+ *   debug NAME | debuglist | save FILE | load FILE | print | quit
+ */
+using System;
+using System.Linq;
+using Verse;
+
+namespace LanviTroExample
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var host = new Host();
+            host.LoadMod(args.Length > 0 ? args[0] : null);
+            host.NewGame();
+            Console.WriteLine($"Game started: {host.Map.mapPawns.FreeColonistsSpawnedCount} colonists. Commands: tick N, settings, chat, click LABEL, type TEXT, gizmo LABEL, incident DEF, debug NAME, debuglist, save FILE, load FILE, print, quit");
+            int shownChat = 0, shownLetters = 0, shownMessages = 0;
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0) continue;
+                int sp = line.IndexOf(' ');
+                string cmd = sp < 0 ? line : line.Substring(0, sp);
+                string arg = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+                try
+                {
+                    switch (cmd)
+                    {
+                        case "tick": host.Tick(arg.Length > 0 ? int.Parse(arg) : 1); break;
+                        case "settings": host.OpenSettings(); host.Frame(); break;
+                        case "chat": host.OpenChat(); host.Frame(); break;
+                        case "click": Console.WriteLine(host.Click(arg) ? "clicked " + arg : "no control " + arg); break;
+                        case "type": host.Type(arg); break;
+                        case "gizmo": Console.WriteLine(host.UseGizmo(arg) ? "used " + arg : "no gizmo " + arg); break;
+                        case "incident": Console.WriteLine("incident " + arg + ": " + host.FireIncident(arg)); break;
+                        case "debug": Console.WriteLine(host.RunDebugAction(arg) ? "ran " + arg : "no debug action " + arg); break;
+                        case "debuglist": foreach (var a in Host.DebugActions()) Console.WriteLine("  " + a.name); break;
+                        case "save": host.Save(arg); Console.WriteLine("saved " + arg); break;
+                        case "load": host.Load(arg); Console.WriteLine("loaded " + arg); break;
+                        case "print":
+                            Console.WriteLine("windows: " + string.Join(", ", host.WindowLabels()));
+                            Console.WriteLine("labels: " + string.Join(" | ", Widgets.DrawnLabels.Distinct().Take(80)));
+                            break;
+                        case "quit": return 0;
+                        default: Console.WriteLine("unknown command " + cmd); break;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("error: " + (ex.InnerException ?? ex).Message);
+                }
+                var chat = host.ChatLines();
+                if (chat.Count < shownChat) shownChat = 0;
+                foreach (var c in chat.Skip(shownChat)) Console.WriteLine("[chat] " + c);
+                shownChat = chat.Count;
+                var letters = host.Letters();
+                foreach (var l in letters.Skip(shownLetters)) Console.WriteLine("[letter] " + l);
+                shownLetters = letters.Count;
+                var msgs = host.MessagesShown();
+                foreach (var m in msgs.Skip(shownMessages)) Console.WriteLine("[message] " + m);
+                shownMessages = msgs.Count;
+            }
+            return 0;
+        }
+    }
+}

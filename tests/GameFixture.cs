@@ -1,0 +1,25 @@
+using LanviTroExample;
+using Xunit;
+
+namespace LanviTro.Tests
+{
+    /// <summary>The mod loads once per process, as in the game; each test starts a new game.</summary>
+    public static class TestGame
+    {
+        private static readonly object gate = new object();
+
+        public static Host Start(int colonists = 3)
+        {
+            lock (gate)
+            {
+                var host = new Host();
+                host.LoadMod();
+                host.NewGame(colonists);
+                return host;
+            }
+        }
+    }
+
+    [CollectionDefinition("game", DisableParallelization = true)]
+    public class GameCollection { }
+}
