@@ -197,7 +197,7 @@ namespace RimWorld
 
     public class ThoughtDef : Def
     {
-        public int durationDays = 1;
+        public float durationDays = 1f;
         public List<ThoughtStage> stages = new List<ThoughtStage>();
         public static ThoughtDef Named(string defName) => DefDatabase<ThoughtDef>.GetNamed(defName);
     }

@@ -982,7 +982,11 @@ namespace Verse
                 string file = System.IO.Path.Combine(mod.RootDir, "Textures", itemPath + ".png");
                 if (System.IO.File.Exists(file) && typeof(T) == typeof(Texture2D))
                 {
-                    var tex = new Texture2D(1, 1) { name = itemPath };
+                    var header = new byte[24];
+                    using (var f = System.IO.File.OpenRead(file)) f.Read(header, 0, 24);
+                    int w = (header[16] << 24) | (header[17] << 16) | (header[18] << 8) | header[19];
+                    int h = (header[20] << 24) | (header[21] << 16) | (header[22] << 8) | header[23];
+                    var tex = new Texture2D(w, h) { name = itemPath };
                     cache[itemPath] = tex as T;
                     return tex as T;
                 }
