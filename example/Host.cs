@@ -98,6 +98,9 @@ namespace LanviTroExample
         }
 
         /// <summary>One game tick and one GUI frame, as the game's loop runs them.</summary>
+        /// <summary>Real time given to background work (HTTP replies) per tick.</summary>
+        public int SleepMsPerTick = 1;
+
         public void Tick(int n = 1)
         {
             for (int i = 0; i < n; i++)
@@ -105,6 +108,7 @@ namespace LanviTroExample
                 Find.TickManager.DoSingleTick();
                 Time.Advance(1f / 60f);
                 Frame();
+                if (SleepMsPerTick > 0) System.Threading.Thread.Sleep(SleepMsPerTick);
             }
         }
 
@@ -117,16 +121,27 @@ namespace LanviTroExample
             Find.WindowStack.WindowsUpdate();
         }
 
-        /// <summary>Waits in real time (ticking) until the condition holds or the time runs out.</summary>
-        public bool TickUntil(Func<bool> condition, int maxTicks, int sleepMsPerTick = 0)
+        /// <summary>Ticks until the condition holds or maxTicks have passed.</summary>
+        public bool TickUntil(Func<bool> condition, int maxTicks)
         {
             for (int i = 0; i < maxTicks; i++)
             {
                 if (condition()) return true;
                 Tick();
-                if (sleepMsPerTick > 0) System.Threading.Thread.Sleep(sleepMsPerTick);
             }
             return condition();
+        }
+
+        /// <summary>Starts the stand-in chat service on 127.0.0.1 and points the mod's settings at it.</summary>
+        public LanviTroStubs.ChatService StartChatService(int port = 0, string apiKey = "stand-in-key")
+        {
+            var service = new LanviTroStubs.ChatService(port, apiKey);
+            LanviTroSettings.UseNetworkAPI = true;
+            LanviTroSettings.APIProvider = LanviTroProvider.OpenAI;
+            LanviTroSettings.EndpointUrl = service.EndpointUrl;
+            LanviTroSettings.APIKey = apiKey;
+            LanviTroSettings.APIModel = "stand-in-model";
+            return service;
         }
 
         public void OpenSettings() => Find.WindowStack.Add(new Dialog_ModSettings(Mod));

@@ -1,7 +1,7 @@
 /*
  * Reads commands from standard input, one per line, and prints what the mod produced:
  *   tick N | settings | chat | click LABEL | type TEXT | gizmo LABEL | incident DEFNAME
- *   debug NAME | debuglist | save FILE | load FILE | print | quit
+ *   debug NAME | debuglist | save FILE | load FILE | service [PORT] | print | quit
  */
 using System;
 using System.Linq;
@@ -16,7 +16,7 @@ namespace LanviTroExample
             var host = new Host();
             host.LoadMod(args.Length > 0 ? args[0] : null);
             host.NewGame();
-            Console.WriteLine($"Game started: {host.Map.mapPawns.FreeColonistsSpawnedCount} colonists. Commands: tick N, settings, chat, click LABEL, type TEXT, gizmo LABEL, incident DEF, debug NAME, debuglist, save FILE, load FILE, print, quit");
+            Console.WriteLine($"Game started: {host.Map.mapPawns.FreeColonistsSpawnedCount} colonists. Commands: tick N, settings, chat, click LABEL, type TEXT, gizmo LABEL, incident DEF, debug NAME, debuglist, save FILE, load FILE, service [PORT], print, quit");
             int shownChat = 0, shownLetters = 0, shownMessages = 0;
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -41,6 +41,10 @@ namespace LanviTroExample
                         case "debuglist": foreach (var a in Host.DebugActions()) Console.WriteLine("  " + a.name); break;
                         case "save": host.Save(arg); Console.WriteLine("saved " + arg); break;
                         case "load": host.Load(arg); Console.WriteLine("loaded " + arg); break;
+                        case "service":
+                            var service = host.StartChatService(arg.Length > 0 ? int.Parse(arg) : 0);
+                            Console.WriteLine("chat service on " + service.EndpointUrl);
+                            break;
                         case "print":
                             Console.WriteLine("windows: " + string.Join(", ", host.WindowLabels()));
                             Console.WriteLine("labels: " + string.Join(" | ", Widgets.DrawnLabels.Distinct().Take(80)));

@@ -50,8 +50,11 @@ namespace Verse
             return true;
         }
 
-        public static void Label(Rect rect, string label) => RecordLabel(label);
-        public static void Label(Rect rect, TaggedString label) => RecordLabel(label.RawText);
+        private static Rect lastLabelRect;
+        private static string lastLabel;
+
+        public static void Label(Rect rect, string label) { RecordLabel(label); lastLabelRect = rect; lastLabel = label; }
+        public static void Label(Rect rect, TaggedString label) => Label(rect, label.RawText);
         public static void NoneLabelCenteredVertically(Rect rect, string label) => RecordLabel(label);
 
         public static bool ButtonText(Rect rect, string label, bool drawBackground = true, bool doMouseoverSound = true, bool active = true, TextAnchor? overrideTextAnchor = null)
@@ -65,7 +68,9 @@ namespace Verse
 
         public static bool ButtonImage(Rect butRect, Texture2D tex, bool doMouseoverSound = true, string tooltip = null) => TakeClick(tex?.name);
         public static bool ButtonImage(Rect butRect, Texture2D tex, Color baseColor, Color mouseoverColor, bool doMouseoverSound = true) => TakeClick(tex?.name);
-        public static bool ButtonInvisible(Rect butRect, bool doMouseoverSound = true) => false;
+        /// <summary>Answers a click on the label last drawn inside this rect.</summary>
+        public static bool ButtonInvisible(Rect butRect, bool doMouseoverSound = true) =>
+            lastLabel != null && butRect.Contains(lastLabelRect.center) && TakeClick(lastLabel);
 
         public static void DrawBoxSolid(Rect rect, Color color) { }
         public static void DrawBox(Rect rect, int thickness = 1, Texture2D lineTexture = null) { }

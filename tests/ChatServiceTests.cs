@@ -1,0 +1,60 @@
+using System.Linq;
+using LanviTroExample;
+using Verse;
+using Xunit;
+
+namespace LanviTro.Tests
+{
+    [Collection("game")]
+    public class ChatServiceTests
+    {
+        private static string DrawnResult(Host host) => Widgets.DrawnLabels.FirstOrDefault(l => l.StartsWith("[OK]") || l.StartsWith("[FAIL]"));
+
+        [Fact]
+        public void ChatTickAddsServiceWrittenLinesWithTheColonyContext()
+        {
+            var host = TestGame.Start();
+            using var service = host.StartChatService();
+            try
+            {
+                Assert.True(host.TickUntil(() => LiveChatGameComponent.Instance.messages.Any(m => m.isAI && m.text.Contains("colonists")), 4000));
+                Assert.Contains("3 colonists", service.LastUserPrompt);
+            }
+            finally { LanviTroSettings.UseNetworkAPI = false; }
+        }
+
+        [Fact]
+        public void SettingsConnectionTestReportsOkAndHttpFailure()
+        {
+            var host = TestGame.Start();
+            using var service = host.StartChatService();
+            try
+            {
+                host.OpenSettings();
+                host.Frame();
+                Assert.True(host.Click("AI"));
+                Assert.True(host.Click("Test connection"));
+                Assert.True(host.TickUntil(() => DrawnResult(host)?.StartsWith("[OK]") == true, 3000));
+
+                LanviTroSettings.APIKey = "wrong-key";
+                Assert.True(host.Click("Test connection"));
+                Assert.True(host.TickUntil(() => DrawnResult(host)?.StartsWith("[FAIL] HTTP 401") == true, 3000), DrawnResult(host));
+            }
+            finally { LanviTroSettings.UseNetworkAPI = false; }
+        }
+
+        [Fact]
+        public void ServiceDownFallsBackToLocalTemplates()
+        {
+            var host = TestGame.Start();
+            var service = host.StartChatService();
+            service.Dispose();
+            try
+            {
+                Assert.True(host.TickUntil(() => host.MessagesShown().Any(m => m.Contains("local template used instead")), 3000));
+                Assert.Contains(LiveChatGameComponent.Instance.messages, m => !m.isAI && !m.isPlayer);
+            }
+            finally { LanviTroSettings.UseNetworkAPI = false; }
+        }
+    }
+}
