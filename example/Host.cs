@@ -97,10 +97,10 @@ namespace LanviTroExample
             return t;
         }
 
-        /// <summary>One game tick and one GUI frame, as the game's loop runs them.</summary>
         /// <summary>Real time given to background work (HTTP replies) per tick.</summary>
         public int SleepMsPerTick = 1;
 
+        /// <summary>One game tick and one GUI frame, as the game's loop runs them.</summary>
         public void Tick(int n = 1)
         {
             for (int i = 0; i < n; i++)

@@ -110,6 +110,7 @@ namespace RimWorld
     {
         public IncidentDef def;
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool TryExecute(IncidentParms parms)
         {
             return TryExecuteWorker(parms);
@@ -286,6 +287,7 @@ namespace RimWorld
 
     public class PlaySettings
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void DoPlaySettingsGlobalControls(WidgetRow row, bool worldView)
         {
             row.ToggleableIcon(ref showLearningHelper, BaseContent.WhiteTex, "Learning helper");

@@ -94,18 +94,18 @@ namespace UnityEngine
         public static float Abs(float f) => Math.Abs(f);
     }
 
-    /// <summary>Clock advanced by the host driver (one frame per call of Advance).</summary>
+    /// <summary>Game clock advanced by the host driver (one frame per call of Advance); real time is the wall clock.</summary>
     public static class Time
     {
+        private static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         public static float time;
-        public static float realtimeSinceStartup;
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static int frameCount;
         public static float deltaTime = 1f / 60f;
         public static void Advance(float seconds)
         {
             deltaTime = seconds;
             time += seconds;
-            realtimeSinceStartup += seconds;
             frameCount++;
         }
     }

@@ -503,8 +503,15 @@ namespace Verse
             destroyed = true;
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void Kill(DamageInfo? dinfo = null, Hediff exactCulprit = null)
         {
+            if (this is Pawn pawn)
+            {
+                // The dead pawn stays where it fell and stands for its own corpse.
+                pawn.health.Dead = true;
+                return;
+            }
             Destroy(DestroyMode.KillFinalize);
         }
 
@@ -625,12 +632,6 @@ namespace Verse
         public JobDef CurJobDef => jobs.curJobDef;
         public override string Label => Name?.ToStringFull ?? base.Label;
         public override string LabelShort => Name?.ToStringShort ?? base.Label;
-
-        public override void Kill(DamageInfo? dinfo = null, Hediff exactCulprit = null)
-        {
-            health.Dead = true;
-            if (Spawned) DeSpawn(DestroyMode.KillFinalize);
-        }
     }
 
     public class Pawn_JobTracker { public JobDef curJobDef; }
@@ -854,6 +855,7 @@ namespace Verse
     {
         public static readonly List<Message> liveMessages = new List<Message>();
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void Message(string text, LookTargets lookTargets, MessageTypeDef def, bool historical = true)
         {
             liveMessages.Add(new Message { text = text, def = def, lookTargets = lookTargets });
@@ -888,6 +890,7 @@ namespace Verse
         private readonly List<Letter> letters = new List<Letter>();
         public List<Letter> LettersListForReading => letters;
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void ReceiveLetter(Letter let, string debugInfo = null, int delayTicks = 0, bool playSound = true)
         {
             letters.Add(let);
@@ -1034,6 +1037,7 @@ namespace Verse.AI
         public MentalStateDef CurStateDef;
         public MentalState CurState => CurStateDef == null ? null : new MentalState { pawn = pawn, def = CurStateDef };
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool TryStartMentalState(MentalStateDef stateDef, string reason = null, bool forceWake = false, bool causedByMood = false, Pawn otherPawn = null, bool transitionSilently = false, bool causedByDamage = false, bool causedByPsycast = false)
         {
             if (pawn.Dead || CurStateDef != null) return false;
