@@ -71,6 +71,8 @@ namespace LanviTroExample
                 var pawn = PawnGenerator.GeneratePawn(PawnKindDefOf.Colonist, Faction.OfPlayer);
                 GenSpawn.Spawn(pawn, new IntVec3(20 + i, 0, 20), Map);
             }
+            var stockpile = new SlotGroup();
+            for (int x = 24; x <= 28; x++) Map.stockpileCells[new IntVec3(x, 0, 25)] = stockpile;
             GenSpawn.Spawn(MakeStack(ThingDefOf.Silver, 500), new IntVec3(25, 0, 25), Map);
             GenSpawn.Spawn(MakeStack(ThingDefOf.Steel, 200), new IntVec3(26, 0, 25), Map);
             GenSpawn.Spawn(MakeStack(ThingDefOf.RawPotatoes, 60), new IntVec3(27, 0, 25), Map);
@@ -117,6 +119,7 @@ namespace LanviTroExample
             Widgets.ClearDrawn();
             LongEventHandler.RunQueued();
             foreach (var c in Current.Game.components) c.GameComponentOnGUI();
+            Find.PlaySettings.DoPlaySettingsGlobalControls(new WidgetRow(Screen.width - 200f, Screen.height - 40f), false);
             Find.WindowStack.WindowStackOnGUI();
             Find.WindowStack.WindowsUpdate();
         }
@@ -159,11 +162,21 @@ namespace LanviTroExample
             return handled;
         }
 
-        public void Type(string text)
+        /// <summary>Types into the field-th text field drawn in a frame (0 is the first).</summary>
+        public void Type(string text, int field = 0)
         {
             Widgets.QueuedText = text;
+            Widgets.QueuedTextField = field;
             Frame();
             Widgets.QueuedText = null;
+        }
+
+        /// <summary>Places a building as the player would, next to the stockpile.</summary>
+        public Thing Build(string defName)
+        {
+            var thing = ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(defName));
+            thing.SetFaction(Faction.OfPlayer);
+            return GenSpawn.Spawn(thing, new IntVec3(30, 0, 30), Map);
         }
 
         /// <summary>Runs the gizmo with this label from any spawned thing on the map.</summary>

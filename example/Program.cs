@@ -1,6 +1,6 @@
 /*
  * Reads commands from standard input, one per line, and prints what the mod produced:
- *   tick N | settings | chat | click LABEL | type TEXT | gizmo LABEL | incident DEFNAME
+ *   tick N | settings | chat | click LABEL | type [N:]TEXT | build DEFNAME | gizmo LABEL | incident DEFNAME
  *   debug NAME | debuglist | save FILE | load FILE | service [PORT] | print | quit
  */
 using System;
@@ -16,7 +16,7 @@ namespace LanviTroExample
             var host = new Host();
             host.LoadMod(args.Length > 0 ? args[0] : null);
             host.NewGame();
-            Console.WriteLine($"Game started: {host.Map.mapPawns.FreeColonistsSpawnedCount} colonists. Commands: tick N, settings, chat, click LABEL, type TEXT, gizmo LABEL, incident DEF, debug NAME, debuglist, save FILE, load FILE, service [PORT], print, quit");
+            Console.WriteLine($"Game started: {host.Map.mapPawns.FreeColonistsSpawnedCount} colonists. Commands: tick N, settings, chat, click LABEL, type [N:]TEXT, build DEF, gizmo LABEL, incident DEF, debug NAME, debuglist, save FILE, load FILE, service [PORT], print, quit");
             int shownChat = 0, shownLetters = 0, shownMessages = 0;
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -34,7 +34,12 @@ namespace LanviTroExample
                         case "settings": host.OpenSettings(); host.Frame(); break;
                         case "chat": host.OpenChat(); host.Frame(); break;
                         case "click": Console.WriteLine(host.Click(arg) ? "clicked " + arg : "no control " + arg); break;
-                        case "type": host.Type(arg); break;
+                        case "type":
+                            int colon = arg.IndexOf(':');
+                            if (colon > 0 && int.TryParse(arg.Substring(0, colon), out int field)) host.Type(arg.Substring(colon + 1), field);
+                            else host.Type(arg);
+                            break;
+                        case "build": Console.WriteLine("built " + host.Build(arg).LabelCap); break;
                         case "gizmo": Console.WriteLine(host.UseGizmo(arg) ? "used " + arg : "no gizmo " + arg); break;
                         case "incident": Console.WriteLine("incident " + arg + ": " + host.FireIncident(arg)); break;
                         case "debug": Console.WriteLine(host.RunDebugAction(arg) ? "ran " + arg : "no debug action " + arg); break;

@@ -37,10 +37,15 @@ namespace Verse
         public static string QueuedClick;
         /// <summary>Text that the next text field drawn returns.</summary>
         public static string QueuedText;
+        /// <summary>Which text field of the focused (topmost) window takes QueuedText (0 is the first).</summary>
+        public static int QueuedTextField;
+        private static int textFieldsDrawn;
+        private static bool keyboardFocus = true;
+        public static void FocusWindow(bool focused) { keyboardFocus = focused; textFieldsDrawn = 0; windowLabels.Clear(); }
         public static bool ClickHandled;
 
         public static void RecordLabel(string text) { if (!string.IsNullOrEmpty(text)) DrawnLabels.Add(text); }
-        public static void ClearDrawn() { DrawnLabels.Clear(); }
+        public static void ClearDrawn() { DrawnLabels.Clear(); textFieldsDrawn = 0; windowLabels.Clear(); }
 
         private static bool TakeClick(string key)
         {
@@ -50,10 +55,9 @@ namespace Verse
             return true;
         }
 
-        private static Rect lastLabelRect;
-        private static string lastLabel;
+        private static readonly List<(Rect rect, string label)> windowLabels = new List<(Rect rect, string label)>();
 
-        public static void Label(Rect rect, string label) { RecordLabel(label); lastLabelRect = rect; lastLabel = label; }
+        public static void Label(Rect rect, string label) { RecordLabel(label); windowLabels.Add((rect, label)); }
         public static void Label(Rect rect, TaggedString label) => Label(rect, label.RawText);
         public static void NoneLabelCenteredVertically(Rect rect, string label) => RecordLabel(label);
 
@@ -68,16 +72,16 @@ namespace Verse
 
         public static bool ButtonImage(Rect butRect, Texture2D tex, bool doMouseoverSound = true, string tooltip = null) => TakeClick(tex?.name);
         public static bool ButtonImage(Rect butRect, Texture2D tex, Color baseColor, Color mouseoverColor, bool doMouseoverSound = true) => TakeClick(tex?.name);
-        /// <summary>Answers a click on the label last drawn inside this rect.</summary>
+        /// <summary>Answers a click on a label of the current window drawn inside this rect.</summary>
         public static bool ButtonInvisible(Rect butRect, bool doMouseoverSound = true) =>
-            lastLabel != null && butRect.Contains(lastLabelRect.center) && TakeClick(lastLabel);
+            QueuedClick != null && windowLabels.Any(l => l.label == QueuedClick && butRect.Contains(l.rect.center)) && TakeClick(QueuedClick);
 
         public static void DrawBoxSolid(Rect rect, Color color) { }
         public static void DrawBox(Rect rect, int thickness = 1, Texture2D lineTexture = null) { }
 
         public static string TextField(Rect rect, string text)
         {
-            if (QueuedText == null) return text;
+            if (QueuedText == null || !keyboardFocus || textFieldsDrawn++ != QueuedTextField) return text;
             string typed = QueuedText;
             QueuedText = null;
             return typed;
@@ -257,7 +261,11 @@ namespace Verse
         public bool IsOpen(Type type) => windows.Any(w => type.IsInstanceOfType(w));
         public T WindowOfType<T>() where T : class => windows.OfType<T>().FirstOrDefault();
 
-        public void WindowStackOnGUI() { foreach (var w in windows.ToList()) w.WindowOnGUI(); }
+        public void WindowStackOnGUI()
+        {
+            foreach (var w in windows.ToList()) { Widgets.FocusWindow(w == windows.Last()); w.WindowOnGUI(); }
+            Widgets.FocusWindow(true);
+        }
         public void WindowsUpdate() { foreach (var w in windows.ToList()) w.WindowUpdate(); }
     }
 

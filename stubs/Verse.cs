@@ -238,6 +238,7 @@ namespace Verse
         public World World;
         public Map CurrentMap;
         public ResearchManager researchManager = new ResearchManager();
+        public PlaySettings playSettings = new PlaySettings();
         public int TicksGame => tickManager.TicksGame;
 
         public T GetComponent<T>() where T : GameComponent => components.OfType<T>().FirstOrDefault();
@@ -268,6 +269,7 @@ namespace Verse
         public static FactionManager FactionManager => Current.Game?.World?.factionManager;
         public static ResearchManager ResearchManager => Current.Game?.researchManager;
         public static World World => Current.Game?.World;
+        public static PlaySettings PlaySettings => Current.Game?.playSettings;
     }
 
     public abstract class GameComponent : IExposable
@@ -744,6 +746,8 @@ namespace Verse
         public TerrainGrid terrainGrid = new TerrainGrid();
         public PollutionGrid pollutionGrid = new PollutionGrid();
         public DangerWatcher dangerWatcher = new DangerWatcher();
+        /// <summary>Stockpile cells: each cell in a stockpile zone maps to that zone's slot group.</summary>
+        public Dictionary<IntVec3, SlotGroup> stockpileCells = new Dictionary<IntVec3, SlotGroup>();
         public Faction ParentFaction => Faction.OfPlayer;
         public bool IsPlayerHome = true;
 
@@ -776,7 +780,7 @@ namespace Verse
         public static bool Standable(this IntVec3 c, Map map) => c.Walkable(map);
         public static bool IsPolluted(this IntVec3 c, Map map) => map.pollutionGrid.polluted.Contains(c);
         public static bool CanPollute(this IntVec3 c, Map map) => c.InBounds(map);
-        public static SlotGroup GetSlotGroup(this IntVec3 c, Map map) => null;
+        public static SlotGroup GetSlotGroup(this IntVec3 c, Map map) => map.stockpileCells.TryGetValue(c, out var group) ? group : null;
         public static List<Thing> GetThingList(this IntVec3 c, Map map) => map.listerThings.AllThings.Where(t => t.Position == c).ToList();
     }
 

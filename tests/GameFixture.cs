@@ -8,6 +8,9 @@ namespace LanviTro.Tests
     {
         private static readonly object gate = new object();
 
+        // Each test run keeps its own mod settings file, so one run's saved settings do not leak into the next.
+        static TestGame() => Verse.LoadedModManager.ConfigFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lanvitro-test-config-" + System.Guid.NewGuid());
+
         public static Host Start(int colonists = 3)
         {
             lock (gate)
