@@ -1,0 +1,74 @@
+using System.Linq;
+using RimWorld;
+using Verse;
+using Xunit;
+
+namespace LanviTro.Tests
+{
+    [Collection("game")]
+    public class StreamSystemTests
+    {
+        [Fact]
+        public void GameEventsBringTipsWithSilverEffectsAndALetter()
+        {
+            var host = TestGame.Start();
+            float chance = LanviTroSettings.TipChance;
+            LanviTroSettings.TipChance = 1f;
+            try
+            {
+                int silver = host.Map.listerThings.ThingsOfDef(ThingDefOf.Silver).Sum(t => t.stackCount);
+                int letters = host.Letters().Count;
+                for (int i = 0; i < 20 && host.Map.listerThings.ThingsOfDef(ThingDefOf.Silver).Sum(t => t.stackCount) == silver; i++)
+                {
+                    host.FireIncident("LanviTro_TrueFanJoin");
+                    host.Tick(6000);
+                }
+                Assert.True(host.Map.listerThings.ThingsOfDef(ThingDefOf.Silver).Sum(t => t.stackCount) > silver);
+                Assert.True(host.Letters().Count > letters);
+            }
+            finally { LanviTroSettings.TipChance = chance; }
+        }
+
+        [Fact]
+        public void GiftEffectPlaysOverTheStreamAndEnds()
+        {
+            var host = TestGame.Start();
+            Assert.True(host.RunDebugAction("测试礼物特效 (Test Gift Effect)"));
+            Assert.True(GiftEffectRenderer.HasActiveEffects);
+            host.SleepMsPerTick = 0;
+            Assert.True(host.TickUntil(() => !GiftEffectRenderer.HasActiveEffects, 2000));
+        }
+
+        [Fact]
+        public void PKEndsWithRewardsLetterAndMood()
+        {
+            var host = TestGame.Start();
+            Assert.True(host.RunDebugAction("开始主播PK (Start PK)"));
+            Assert.True(StreamPKSystem.IsPKActive);
+            host.RunDebugAction("PK进度+50% (Boost PK)");
+            host.RunDebugAction("PK进度+50% (Boost PK)");
+            Assert.True(host.TickUntil(() => !StreamPKSystem.IsPKActive, 600));
+            Assert.Contains(host.Letters(), l => l.Contains("PK"));
+            Assert.Contains(host.Map.mapPawns.FreeColonistsSpawned[0].needs.mood.thoughts.memories.Memories,
+                m => m.def == LanviTroThoughtDefOf.LanviTro_PKWon || m.def == LanviTroThoughtDefOf.LanviTro_PKLost);
+        }
+
+        [Fact]
+        public void RegularViewerRisesToCaptainAndChatHearsIt()
+        {
+            TestGame.Start();
+            var viewer = ViewerPoolWorldComponent.Instance.PickViewer(excludeStockAndCustom: true);
+            while (viewer.messageCount < 30) viewer.AddMessage();
+            viewer.AddFavor(60);
+            Assert.Equal(ViewerRank.Captain, viewer.rank);
+            Assert.Contains(LiveChatGameComponent.Instance.messages, m => m.text == $"[FOLLOW] {viewer.name} became a Captain!");
+        }
+
+        [Fact]
+        public void FactionFansWearTheirBadgeInChat()
+        {
+            var host = TestGame.Start();
+            Assert.True(host.TickUntil(() => host.ChatLines().Any(l => l.StartsWith("[") && l.Split(':')[0].Contains("Fan]")), 6000));
+        }
+    }
+}
