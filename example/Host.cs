@@ -135,6 +135,23 @@ namespace LanviTroExample
             return condition();
         }
 
+        /// <summary>
+        /// Enables the stand-ins of the other mods that the compat bridges look for (RimTalk,
+        /// RimChat, Phinix), as a player adding them to the mod list would: their assemblies load
+        /// and their Mod classes are made.
+        /// </summary>
+        public void InstallOtherMods()
+        {
+            foreach (var (id, assembly) in new[] { ("stand-in.RimTalk", "RimTalk"), ("stand-in.RimChat", "RimChat"), ("stand-in.phinix", "PhinixClient") })
+            {
+                if (LoadedModManager.RunningModsListForReading.Any(m => m.PackageId == id)) continue;
+                var content = new ModContentPack(ModRoot) { PackageId = id, Name = assembly };
+                LoadedModManager.RunningModsListForReading.Add(content);
+                foreach (var t in Assembly.Load(assembly).GetTypes().Where(t => typeof(Verse.Mod).IsAssignableFrom(t) && !t.IsAbstract))
+                    Activator.CreateInstance(t, content);
+            }
+        }
+
         /// <summary>Starts the stand-in chat service on 127.0.0.1 and points the mod's settings at it.</summary>
         public LanviTroStubs.ChatService StartChatService(int port = 0, string apiKey = "stand-in-key")
         {

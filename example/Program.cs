@@ -1,7 +1,7 @@
 /*
  * Reads commands from standard input, one per line, and prints what the mod produced:
  *   tick N | settings | chat | click LABEL | type [N:]TEXT | build DEFNAME | gizmo LABEL | incident DEFNAME
- *   debug NAME | debuglist | save FILE | load FILE | service [PORT] | print | quit
+ *   mods | debug NAME | debuglist | save FILE | load FILE | service [PORT] | print | quit
  */
 using System;
 using System.Linq;
@@ -16,7 +16,7 @@ namespace LanviTroExample
             var host = new Host();
             host.LoadMod(args.Length > 0 ? args[0] : null);
             host.NewGame();
-            Console.WriteLine($"Game started: {host.Map.mapPawns.FreeColonistsSpawnedCount} colonists. Commands: tick N, settings, chat, click LABEL, type [N:]TEXT, build DEF, gizmo LABEL, incident DEF, debug NAME, debuglist, save FILE, load FILE, service [PORT], print, quit");
+            Console.WriteLine($"Game started: {host.Map.mapPawns.FreeColonistsSpawnedCount} colonists. Commands: tick N, settings, chat, click LABEL, type [N:]TEXT, build DEF, gizmo LABEL, incident DEF, mods, debug NAME, debuglist, save FILE, load FILE, service [PORT], print, quit");
             int shownChat = 0, shownLetters = 0, shownMessages = 0;
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -43,6 +43,7 @@ namespace LanviTroExample
                         case "gizmo": Console.WriteLine(host.UseGizmo(arg) ? "used " + arg : "no gizmo " + arg); break;
                         case "incident": Console.WriteLine("incident " + arg + ": " + host.FireIncident(arg)); break;
                         case "debug": Console.WriteLine(host.RunDebugAction(arg) ? "ran " + arg : "no debug action " + arg); break;
+                        case "mods": host.InstallOtherMods(); Console.WriteLine("installed the RimTalk, RimChat and Phinix stand-ins"); break;
                         case "debuglist": foreach (var a in Host.DebugActions()) Console.WriteLine("  " + a.name); break;
                         case "save": host.Save(arg); Console.WriteLine("saved " + arg); break;
                         case "load": host.Load(arg); Console.WriteLine("loaded " + arg); break;

@@ -578,6 +578,8 @@ namespace LanviTro
                 listing.Label("○ RimTalk记忆拓展: 已安装，需在上方启用");
             else
                 listing.Label("○ RimTalk记忆拓展: 未安装");
+            if (rimtalkInstalled && listing.ButtonText("Sync RimTalk settings"))
+                SyncFromRimTalk();
 
             // RimChat Social Integration
             bool rimChatInstalled = RimChatBridge.IsRimChatInstalled();
