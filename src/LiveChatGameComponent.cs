@@ -124,14 +124,14 @@ namespace LanviTro
         }
 
         /// <summary>
-        /// Creates a new sales manager, restarts the session clock for the warm-up ramp and
-        /// schedules the first idle chat 60 ticks out. It then resets the session subsystems and
+        /// Runs on new and loaded games alike, so it keeps the sales manager (a loaded one is
+        /// restored by ExposeData, a new game gets a fresh one in StartedNewGame). It restarts the
+        /// session clock for the warm-up ramp and schedules the first idle chat 60 ticks out. It then resets the session subsystems and
         /// posts three greetings.
         /// </summary>
         public override void FinalizeInit()
         {
             base.FinalizeInit();
-            LivestreamSalesManager.Instance = new LivestreamSalesManager();
             sessionStartTick = Find.TickManager.TicksGame;
             // Only fills an empty player name; a name the user already set is left untouched.
             if (string.IsNullOrEmpty(LanviTroSettings.PlayerName))
@@ -189,8 +189,8 @@ namespace LanviTro
         }
 
         /// <summary>
-        /// Same setup as FinalizeInit minus the name and AI detection steps: a fresh sales manager,
-        /// reset subsystems and three greetings.
+        /// Same setup as FinalizeInit minus the name and AI detection steps, plus a fresh sales
+        /// manager: reset subsystems and three greetings.
         /// </summary>
         public override void StartedNewGame()
         {

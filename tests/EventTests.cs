@@ -87,6 +87,7 @@ namespace LanviTro.Tests
             var host = TestGame.Start();
             host.Tick(600);
             StreamPKSystem.StartPK(Faction.OfPirates, 2);
+            LivestreamSalesManager.Instance.salesItems.Add(new SalesItem(ThingDefOf.Steel, 7, 3));
             string path = Path.Combine(Path.GetTempPath(), "lanvitro-test-" + Guid.NewGuid() + ".xml");
             var lines = host.ChatLines();
             var viewers = ViewerPoolWorldComponent.Instance.GetRegularViewers().Select(v => v.name + v.ShortId + v.rank).ToList();
@@ -100,6 +101,8 @@ namespace LanviTro.Tests
             Assert.True(StreamPKSystem.IsPKActive);
             Assert.Equal(task.targetDef, StreamPKSystem.PlayerTask.targetDef);
             Assert.Equal(task.requiredCount, StreamPKSystem.PlayerTask.requiredCount);
+            var item = LivestreamSalesManager.Instance.salesItems.Single();
+            Assert.Equal((ThingDefOf.Steel, 7, 3), (item.thingDef, item.count, item.pricePerUnit));
         }
 
         [Fact]
@@ -108,12 +111,15 @@ namespace LanviTro.Tests
             var host = TestGame.Start();
             LanviTroSettings.APIModel = "round-trip-model";
             LanviTroSettings.APIProvider = LanviTroProvider.DeepSeek;
+            CustomViewerManager.AddViewer("SavedViewer", "a loyal lurker");
             host.Mod.WriteSettings();
+            CustomViewerManager.ClearAll();
             LanviTroSettings.APIModel = "";
             LanviTroSettings.APIProvider = LanviTroProvider.Google;
             LoadedModManager.ReadModSettings<LanviTroSettings>(host.Mod.Content.PackageId, host.Mod.GetType().Name);
             Assert.Equal("round-trip-model", LanviTroSettings.APIModel);
             Assert.Equal(LanviTroProvider.DeepSeek, LanviTroSettings.APIProvider);
+            Assert.Contains(CustomViewerManager.CustomViewers, v => v.name == "SavedViewer" && v.personality == "a loyal lurker");
             LanviTroSettings.APIModel = "";
         }
     }
