@@ -69,6 +69,33 @@ namespace LanviTro
             
             // Native messages hook
             harmony.Patch(AccessTools.Method(typeof(Messages), "Message", new Type[] { typeof(string), typeof(LookTargets), typeof(MessageTypeDef), typeof(bool) }), postfix: new HarmonyMethod(typeof(GameEventListener), nameof(Messages_Message_Postfix)));
+
+            // PK duel progress: finished bills, harvests and mined rock of the colony's pawns
+            harmony.Patch(AccessTools.Method(typeof(RecordsUtility), "Notify_BillDone"), postfix: new HarmonyMethod(typeof(GameEventListener), nameof(RecordsUtility_Notify_BillDone_Postfix)));
+            harmony.Patch(AccessTools.Method(typeof(Plant), "PlantCollected"), postfix: new HarmonyMethod(typeof(GameEventListener), nameof(Plant_PlantCollected_Postfix)));
+            harmony.Patch(AccessTools.Method(typeof(Mineable), "DestroyMined"), postfix: new HarmonyMethod(typeof(GameEventListener), nameof(Mineable_DestroyMined_Postfix)));
+        }
+
+        public static void RecordsUtility_Notify_BillDone_Postfix(Pawn billDoer, List<Thing> products)
+        {
+            if (billDoer?.Faction != Faction.OfPlayer || products == null) return;
+            foreach (var product in products)
+            {
+                StreamPKSystem.Notify_CraftItem(product.def, product.stackCount);
+                StreamPKSystem.Notify_CookMeal(product.def, product.stackCount);
+            }
+        }
+
+        public static void Plant_PlantCollected_Postfix(Plant __instance, Pawn by)
+        {
+            if (by?.Faction == Faction.OfPlayer) StreamPKSystem.Notify_HarvestCrop(__instance.def, 1);
+        }
+
+        public static void Mineable_DestroyMined_Postfix(Mineable __instance, Pawn pawn)
+        {
+            if (pawn?.Faction != Faction.OfPlayer) return;
+            var resource = __instance.def.building?.mineableThing;
+            StreamPKSystem.Notify_MineOre(resource ?? __instance.def, resource != null ? __instance.def.building.mineableYield : 1);
         }
 
         // ---- 原版事件触发 ----

@@ -348,6 +348,43 @@ namespace RimWorld
         }
     }
 
+    public enum PlantDestructionMode { Smash, Flame, Cut }
+
+    /// <summary>A grown plant; collecting it drops its harvest product beside it and removes the plant.</summary>
+    public class Plant : ThingWithComps
+    {
+        public virtual void PlantCollected(Pawn by, PlantDestructionMode plantDestructionMode)
+        {
+            var map = Map;
+            var cell = Position;
+            Destroy();
+            if (def.plant?.harvestedThingDef != null && map != null)
+                GenSpawn.Spawn(def.plant.harvestedThingDef, cell, map);
+        }
+    }
+
+    /// <summary>A mineable rock; mining it out leaves its resource stack where it stood.</summary>
+    public class Mineable : Building
+    {
+        public void DestroyMined(Pawn pawn)
+        {
+            var map = Map;
+            var cell = Position;
+            Destroy(DestroyMode.KillFinalize);
+            var resource = def.building?.mineableThing;
+            if (resource == null || map == null) return;
+            var stack = ThingMaker.MakeThing(resource);
+            stack.stackCount = def.building.mineableYield;
+            GenSpawn.Spawn(stack, cell, map);
+        }
+    }
+
+    /// <summary>The game's hook for a finished bill; the stand-in keeps no records.</summary>
+    public static class RecordsUtility
+    {
+        public static void Notify_BillDone(Pawn billDoer, List<Thing> products) { }
+    }
+
     public static class PawnKindDefOf { public static PawnKindDef Colonist => DefDatabase<PawnKindDef>.GetNamed("Colonist"); public static PawnKindDef Pirate => DefDatabase<PawnKindDef>.GetNamed("Pirate"); }
     public static class ThingDefOf
     {

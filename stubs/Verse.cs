@@ -35,7 +35,7 @@ namespace Verse
 
     public class CompProperties { public Type compClass; }
     public class PlantProperties { public bool sowable = true; public ThingDef harvestedThingDef; public bool Sowable => sowable; }
-    public class BuildingProperties { public ThingDef mineableThing; public bool isMealSource; }
+    public class BuildingProperties { public ThingDef mineableThing; public int mineableYield = 1; public bool isMealSource; }
     public class ApparelProperties { public List<BodyPartGroupDef> bodyPartGroups = new List<BodyPartGroupDef>(); }
     public class BodyPartGroupDef : Def { }
     public class RaceProperties

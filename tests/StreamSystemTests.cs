@@ -45,12 +45,41 @@ namespace LanviTro.Tests
             var host = TestGame.Start();
             Assert.True(host.RunDebugAction("开始主播PK (Start PK)"));
             Assert.True(StreamPKSystem.IsPKActive);
-            host.RunDebugAction("PK进度+50% (Boost PK)");
-            host.RunDebugAction("PK进度+50% (Boost PK)");
+            for (int i = 0; i < 3; i++) host.RunDebugAction("PK进度+50% (Boost PK)");
             Assert.True(host.TickUntil(() => !StreamPKSystem.IsPKActive, 600));
             Assert.Contains(host.Letters(), l => l.Contains("PK"));
             Assert.Contains(host.Map.mapPawns.FreeColonistsSpawned[0].needs.mood.thoughts.memories.Memories,
                 m => m.def == LanviTroThoughtDefOf.LanviTro_PKWon || m.def == LanviTroThoughtDefOf.LanviTro_PKLost);
+        }
+
+        [Fact]
+        public void ColonyWorkOnlyOfPlayerPawnsAdvancesThePKTask()
+        {
+            var host = TestGame.Start();
+            StreamPKSystem.StartPK(Faction.OfPirates, 2);
+            var task = StreamPKSystem.PlayerTask;
+            var colonist = host.Map.mapPawns.FreeColonistsSpawned[0];
+            var pirate = PawnGenerator.GeneratePawn(PawnKindDefOf.Pirate, Faction.OfPirates);
+            try
+            {
+                task.taskType = PKTaskType.CraftItem; task.targetDef = ThingDefOf.Steel; task.currentCount = 0;
+                var steel = ThingMaker.MakeThing(ThingDefOf.Steel); steel.stackCount = 3;
+                RecordsUtility.Notify_BillDone(pirate, new System.Collections.Generic.List<Thing> { steel });
+                Assert.Equal(0, task.currentCount);
+                RecordsUtility.Notify_BillDone(colonist, new System.Collections.Generic.List<Thing> { steel });
+                Assert.Equal(3, task.currentCount);
+
+                task.taskType = PKTaskType.MineOre; task.currentCount = 0;
+                var rock = (Mineable)GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("MineableSteel"), colonist.Position, host.Map);
+                rock.DestroyMined(colonist);
+                Assert.Equal(40, task.currentCount);
+
+                var plantDef = DefDatabase<ThingDef>.GetNamed("PlantPotato");
+                task.taskType = PKTaskType.GrowCrops; task.targetDef = plantDef; task.currentCount = 0;
+                ((Plant)GenSpawn.Spawn(plantDef, colonist.Position, host.Map)).PlantCollected(colonist, PlantDestructionMode.Cut);
+                Assert.Equal(1, task.currentCount);
+            }
+            finally { StreamPKSystem.Reset(); }
         }
 
         [Fact]
