@@ -1,8 +1,9 @@
 /*
  * STAND-IN for the external chat-completions service (an OpenAI-style /v1/chat/completions) and
- * for the Player2 local app's /v1/health and /v1/login/web/{id}. It listens on 127.0.0.1 on the
- * port it is given and writes each reply from the request it got: the situation facts in the
- * user prompt and the speaker named in the system prompt. A wrong key gives HTTP 401, an empty
+ * for the Player2 local app's /v1/health and /v1/login/web/{id}. It listens on 127.0.0.1, and as
+ * localhost (the name the Player2 calls use), on the port it is given and writes each reply from
+ * the request it got: the situation facts in the user prompt and the speaker named in the system
+ * prompt. A wrong key gives HTTP 401, an empty
  * model HTTP 400, an unknown path HTTP 404.
  */
 using System;
@@ -34,6 +35,7 @@ namespace LanviTroStubs
             Port = port > 0 ? port : FreePort();
             ApiKey = apiKey;
             listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+            listener.Prefixes.Add($"http://localhost:{Port}/");
             listener.Start();
             Task.Run(Serve);
         }

@@ -45,6 +45,28 @@ namespace LanviTro.Tests
         }
 
         [Fact]
+        public void Player2ProbeSignsInThroughTheLocalServiceAtGameStart()
+        {
+            var host = TestGame.Start();
+            using var service = new LanviTroStubs.ChatService(4315, "unused"); // the port the Player2 calls name
+            LanviTroSettings.UseNetworkAPI = true;
+            LanviTroSettings.APIProvider = LanviTroProvider.Player2;
+            LanviTroSettings.EndpointUrl = "";
+            LanviTroSettings.APIModel = "Default";
+            try
+            {
+                host.NewGame();
+                Assert.True(host.TickUntil(() => host.MessagesShown().Any(m => m.Contains("Player2 detected")), 3000));
+                Assert.True(host.TickUntil(() => LiveChatGameComponent.Instance.messages.Any(m => m.isAI), 4000));
+            }
+            finally
+            {
+                LanviTroSettings.UseNetworkAPI = false;
+                LanviTroSettings.APIProvider = LanviTroProvider.OpenAI;
+            }
+        }
+
+        [Fact]
         public void ServiceDownFallsBackToLocalTemplates()
         {
             var host = TestGame.Start();
