@@ -3,8 +3,7 @@
  * for the Player2 local app's /v1/health and /v1/login/web/{id}. It listens on 127.0.0.1, and as
  * localhost (the name the Player2 calls use), on the port it is given and writes each reply from
  * the request it got: the situation facts in the user prompt and the speaker named in the system
- * prompt. A wrong key gives HTTP 401, an empty
- * model HTTP 400, an unknown path HTTP 404.
+ * prompt. A wrong key gives HTTP 401, an empty model HTTP 400, an unknown path HTTP 404.
  */
 using System;
 using System.Collections.Generic;
