@@ -59,6 +59,8 @@ namespace LanviTroExample
             int id = 0;
             foreach (var def in DefDatabase<FactionDef>.AllDefs)
                 fm.AllFactions.Add(new Faction { def = def, name = def.label, loadID = id++ });
+            foreach (var f in fm.AllFactions.Where(f => !f.IsPlayer && f.def.humanlikeFaction))
+                f.leader = PawnGenerator.GeneratePawn(f.def.permanentEnemy ? PawnKindDefOf.Pirate : PawnKindDefOf.Colonist, f);
             MakeComponents(game.World);
             foreach (var t in AllSubclasses(typeof(GameComponent)))
                 game.components.Add((GameComponent)Activator.CreateInstance(t, game));
@@ -138,7 +140,9 @@ namespace LanviTroExample
         /// <summary>
         /// Enables the stand-ins of the other mods that the compat bridges look for (RimTalk,
         /// RimChat, Phinix), as a player adding them to the mod list would: their assemblies load
-        /// and their Mod classes are made.
+        /// and their Mod classes are made. As the game restarts after a change to the mod list, the
+        /// compat bridges probe for the mods anew. Then they are left as such a player has them:
+        /// Phinix signed in with other players online, and a faction leader talking in RimChat.
         /// </summary>
         public void InstallOtherMods()
         {
@@ -150,6 +154,34 @@ namespace LanviTroExample
                 foreach (var t in Assembly.Load(assembly).GetTypes().Where(t => typeof(Verse.Mod).IsAssignableFrom(t) && !t.IsAbstract))
                     Activator.CreateInstance(t, content);
             }
+            ForgetBridgeProbes();
+            UseOtherMods();
+        }
+
+        /// <summary>Clears the bridges' cached probes, which a restart of the game would clear.</summary>
+        public static void ForgetBridgeProbes()
+        {
+            foreach (var name in new[] { "RimTalkBridge", "RimChatBridge", "PhinixBridge" })
+            {
+                var bridge = typeof(LanviTroMod).Assembly.GetType("LanviTro.Compat." + name);
+                foreach (var f in new[] { "_initAttempted", "_isAvailable", "_settingsChecked" })
+                    bridge.GetField(f, BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, false);
+            }
+        }
+
+        // Kept out of line so the stand-ins' assemblies load only once they are enabled.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void UseOtherMods()
+        {
+            var client = PhinixClient.Client.Instance;
+            client.Uuid = "me";
+            client.users.Clear();
+            client.users.Add(new PhinixClient.ImmutableUser { Uuid = "me", DisplayName = "Host Player", LoggedIn = true });
+            string[] others = { "RemoteRanger", "TundraTom", "Mirelle", "QuasarQ", "Okonkwo", "Brisketeer", "Lumenwick", "Zephyrine" };
+            for (int i = 0; i < others.Length; i++)
+                client.users.Add(new PhinixClient.ImmutableUser { Uuid = "u" + i, DisplayName = others[i], LoggedIn = true });
+            client.Connected = true;
+            RimChat.Social.SocialCircleService.leaderFaction = Find.FactionManager.AllFactions.FirstOrDefault(f => !f.IsPlayer && !f.HostileTo(Faction.OfPlayer) && f.leader != null);
         }
 
         /// <summary>Starts the stand-in chat service on 127.0.0.1 and points the mod's settings at it.</summary>

@@ -4,7 +4,9 @@
  *   mods | debug NAME | debuglist | save FILE | load FILE | service [PORT] | print | quit
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using LanviTro;
 using Verse;
 
 namespace LanviTroExample
@@ -17,7 +19,23 @@ namespace LanviTroExample
             host.LoadMod(args.Length > 0 ? args[0] : null);
             host.NewGame();
             Console.WriteLine($"Game started: {host.Map.mapPawns.FreeColonistsSpawnedCount} colonists. Commands: tick N, settings, chat, click LABEL, type [N:]TEXT, build DEF, gizmo LABEL, incident DEF, mods, debug NAME, debuglist, save FILE, load FILE, service [PORT], print, quit");
-            int shownChat = 0, shownLetters = 0, shownMessages = 0;
+            // The chat keeps only its newest lines, so each message is printed once, by identity.
+            var shownChat = new HashSet<ChatMessage>(ReferenceEqualityComparer.Instance);
+            int shownLetters = 0, shownMessages = 0, shownLog = 0;
+            void PrintNew()
+            {
+                foreach (var c in LiveChatGameComponent.Instance?.messages ?? new List<ChatMessage>())
+                    if (shownChat.Add(c)) Console.WriteLine($"[chat] {c.username}: {c.text}");
+                var letters = host.Letters();
+                foreach (var l in letters.Skip(shownLetters)) Console.WriteLine("[letter] " + l);
+                shownLetters = letters.Count;
+                var msgs = host.MessagesShown();
+                foreach (var m in msgs.Skip(shownMessages)) Console.WriteLine("[message] " + m);
+                shownMessages = msgs.Count;
+                foreach (var l in Log.Lines.Skip(shownLog)) Console.WriteLine("[log] " + l);
+                shownLog = Log.Lines.Count;
+            }
+            PrintNew();
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -30,7 +48,9 @@ namespace LanviTroExample
                 {
                     switch (cmd)
                     {
-                        case "tick": host.Tick(arg.Length > 0 ? int.Parse(arg) : 1); break;
+                        case "tick": // printed as it comes, since old chat lines fade and are dropped
+                            for (int i = arg.Length > 0 ? int.Parse(arg) : 1; i > 0; i--) { host.Tick(); PrintNew(); }
+                            break;
                         case "settings": host.OpenSettings(); host.Frame(); break;
                         case "chat": host.OpenChat(); host.Frame(); break;
                         case "click": Console.WriteLine(host.Click(arg) ? "clicked " + arg : "no control " + arg); break;
@@ -53,7 +73,7 @@ namespace LanviTroExample
                             break;
                         case "print":
                             Console.WriteLine("windows: " + string.Join(", ", host.WindowLabels()));
-                            Console.WriteLine("labels: " + string.Join(" | ", Widgets.DrawnLabels.Distinct().Take(80)));
+                            Console.WriteLine("labels: " + string.Join(" | ", Widgets.DrawnLabels.Distinct()));
                             break;
                         case "quit": return 0;
                         default: Console.WriteLine("unknown command " + cmd); break;
@@ -63,16 +83,7 @@ namespace LanviTroExample
                 {
                     Console.WriteLine("error: " + (ex.InnerException ?? ex).Message);
                 }
-                var chat = host.ChatLines();
-                if (chat.Count < shownChat) shownChat = 0;
-                foreach (var c in chat.Skip(shownChat)) Console.WriteLine("[chat] " + c);
-                shownChat = chat.Count;
-                var letters = host.Letters();
-                foreach (var l in letters.Skip(shownLetters)) Console.WriteLine("[letter] " + l);
-                shownLetters = letters.Count;
-                var msgs = host.MessagesShown();
-                foreach (var m in msgs.Skip(shownMessages)) Console.WriteLine("[message] " + m);
-                shownMessages = msgs.Count;
+                PrintNew();
             }
             return 0;
         }

@@ -139,8 +139,7 @@ namespace Verse
     public static class Log
     {
         public static readonly List<string> Lines = new List<string>();
-        public static bool echo = false;
-        private static void Add(string kind, string text) { Lines.Add(kind + text); if (echo) Console.Error.WriteLine(kind + text); }
+        private static void Add(string kind, string text) => Lines.Add(kind + text);
         public static void Message(string text) => Add("", text);
         public static void Warning(string text) => Add("[warning] ", text);
         public static void Error(string text) => Add("[error] ", text);

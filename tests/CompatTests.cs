@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using RimWorld;
 using Verse;
@@ -12,16 +11,6 @@ namespace LanviTro.Tests
     [Collection("game")]
     public class CompatTests
     {
-        private static void ForgetProbes()
-        {
-            foreach (var name in new[] { "RimTalkBridge", "RimChatBridge", "PhinixBridge" })
-            {
-                var bridge = typeof(LanviTroMod).Assembly.GetType("LanviTro.Compat." + name);
-                foreach (var f in new[] { "_initAttempted", "_isAvailable", "_settingsChecked" })
-                    bridge.GetField(f, BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, false);
-            }
-        }
-
         private static string[] StatusLines(LanviTroExample.Host host)
         {
             host.OpenSettings();
@@ -30,14 +19,20 @@ namespace LanviTro.Tests
             return Widgets.DrawnLabels.Where(l => (l.StartsWith("[OK]") || l.StartsWith("○")) && (l.Contains("RimTalk") || l.Contains("RimChat"))).ToArray();
         }
 
+        // The other mods' types are named only in these out-of-line helpers, so the test method
+        // itself does not load the stand-ins' assemblies before they are installed.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void PostInRimChat(Faction faction, string summary) => RimChat.Social.SocialCircleService.TryPost(faction, summary, -20);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string RimChatLeader() => RimChat.Social.SocialCircleService.leaderFaction.leader.Name.ToStringFull;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string[] OtherPhinixPlayers() => PhinixClient.Client.Instance.GetUsers(false).Select(u => u.DisplayName).ToArray();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void FillOtherMods()
         {
-            var client = PhinixClient.Client.Instance;
-            client.Connected = true;
-            client.Uuid = "me";
-            client.users.Add(new PhinixClient.ImmutableUser { Uuid = "me", DisplayName = "Host Player", LoggedIn = true });
-            client.users.Add(new PhinixClient.ImmutableUser { Uuid = "u2", DisplayName = "RemoteRanger", LoggedIn = true });
             var talk = (RimTalk.RimTalkMod)LoadedModManager.ModHandles.First(m => m is RimTalk.RimTalkMod);
             talk.settings.ApiKey = "rimtalk-key";
             talk.settings.ModelName = "rimtalk-model";
@@ -51,18 +46,18 @@ namespace LanviTro.Tests
             var host = TestGame.Start();
             if (!AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "RimChat"))
             {
-                ForgetProbes();
+                LanviTroExample.Host.ForgetBridgeProbes();
                 Assert.Equal(new[] { "○ RimTalk记忆拓展: 未安装", "○ RimChat边缘对话: 未安装（派系粉丝团基于原版好感度运行）" }, StatusLines(host));
                 host.Tick(3100);
                 Assert.NotEmpty(host.ChatLines());
             }
 
             host.InstallOtherMods();
-            ForgetProbes();
             FillOtherMods();
             LanviTroSettings.PlayerName = "";
             host = TestGame.Start();
             Assert.Equal("Host Player", LanviTroSettings.PlayerName);
+            host.InstallOtherMods(); // the new game's faction leader is the one talking in RimChat
             Assert.Equal(new[] { "[OK] RimTalk记忆拓展: 已连接知识库", "[OK] RimChat边缘对话: 已连接 (派系粉丝团+社交圈)" }, StatusLines(host));
 
             Assert.True(host.Click("Sync RimTalk settings"));
@@ -71,9 +66,11 @@ namespace LanviTro.Tests
             LanviTroSettings.APIKey = LanviTroSettings.APIModel = "";
 
             host.Tick(3100);
-            RimChat.Social.SocialCircleService.TryPost(Faction.OfPirates, "Pirates lost their boss", -20);
+            PostInRimChat(Faction.OfPirates, "Pirates lost their boss");
             Assert.True(host.TickUntil(() => host.ChatLines().Any(l => l.Contains(Faction.OfPirates.Name)), 3100));
-            Assert.True(host.TickUntil(() => ViewerPoolWorldComponent.Instance.GetRegularViewers().Any(v => v.name == "RemoteRanger"), 60000));
+            Assert.True(host.TickUntil(() => ViewerPoolWorldComponent.Instance.GetRegularViewers().Any(v => OtherPhinixPlayers().Contains(v.name)), 60000));
+            string leader = RimChatLeader();
+            Assert.True(host.TickUntil(() => host.ChatLines().Any(l => l.Contains(leader)), 60000));
         }
     }
 }
