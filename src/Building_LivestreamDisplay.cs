@@ -103,12 +103,12 @@ namespace LanviTro
             }
             else
             {
-                // This branch is also taken when no manager exists.
+                // This branch is also taken when no manager exists; then one is made (it sets Instance).
                 yield return new Command_Action
                 {
                     defaultLabel = "开始带货",
                     icon = ContentFinder<UnityEngine.Texture2D>.Get("UI/Widgets/StartSelling"),
-                    action = () => { manager.StartSelling(); Messages.Message("开始带货！", MessageTypeDefOf.PositiveEvent); }
+                    action = () => { (manager ?? new LivestreamSalesManager()).StartSelling(); Messages.Message("开始带货！", MessageTypeDefOf.PositiveEvent); }
                 };
             }
         }

@@ -154,9 +154,12 @@ namespace LanviTro
                 else if (msg.isOnCall) minLineH = lineHeight + 4f;
                 else if (msg.messageType == ChatMessageType.Tip && msg.tipTier >= TipTierType.Large) minLineH = lineHeight + 4f;
 
-                // Body width is measured against the plain prefix with the optional AI marker, the
-                // same prefix DrawNormalMessage draws.
-                float prefixW = Text.CalcSize((msg.isAI ? "✦ " : "") + msg.username + ": ").x;
+                // Body width is measured against the prefix that the row's draw routine puts before
+                // it, and event rows in the Small font that DrawEventMessage draws them in.
+                bool isTip = !msg.isPlayer && !msg.isOnCall && msg.messageType == ChatMessageType.Tip;
+                if (!msg.isPlayer && !msg.isOnCall && !isTip && (msg.category == "Event" || msg.category == "System" || msg.username == "系统"))
+                    Text.Font = GameFont.Small;
+                float prefixW = Text.CalcSize((msg.isPlayer ? "▸ " : msg.isOnCall ? "[MIC] " : isTip ? GetTipIcon(msg.tipTier) : msg.isAI ? "✦ " : "") + msg.username + ": ").x + (isTip ? 2f : 0f);
                 float textWidth = rect.width - padding * 2 - prefixW;
                 float lineH;
                 // A height measured earlier in this same frame is reused; otherwise it is measured
@@ -175,7 +178,10 @@ namespace LanviTro
                     msg.cachedLineH = lineH;
                     msg.cachedTextHeight = calcHeight;
                     msg.cacheFrame = frame;
+                    // Runs are parsed again for this frame, so new or renamed colonists are highlighted.
+                    msg.cachedSegments = null;
                 }
+                Text.Font = font;
                 y -= lineH;
 
                 // Once a row's top would pass the top of the area, this message and every older
@@ -377,13 +383,14 @@ namespace LanviTro
 
         /// <summary>
         /// Draws the body as one line of coloured runs placed side by side, each measured with
-        /// CalcSize in the current font.
+        /// CalcSize in the current font; a body too long for one line is a plain wrapped label.
         /// </summary>
         private static void DrawHighlightedText(string text, float x, float y, float width, float lineH, float alpha, ChatMessage msg)
         {
             int frame = Time.frameCount;
             var segments = msg.cachedSegments;
-            // Runs are parsed again when the message has none yet, or when its cacheFrame, the
+            // Runs are parsed again when the message has none yet (DrawMessages drops them each
+            // frame it measures the row), or when its cacheFrame, the
             // stamp DrawMessages sets while measuring height, is from another frame.
             if (segments == null || msg.cacheFrame != frame)
             {
@@ -393,6 +400,14 @@ namespace LanviTro
             }
             float curX = x;
             Color defaultColor = new Color(1, 1, 1, alpha);
+            // A body wider than one line is drawn as one wrapped label, as its row height was
+            // measured, so no text after the edge is lost; it then has no highlighting.
+            if (Text.CalcSize(text).x > width)
+            {
+                GUI.color = defaultColor;
+                Widgets.Label(new Rect(x, y, width, lineH), text);
+                return;
+            }
 
             for (int i = 0; i < segments.Count; i++)
             {

@@ -31,6 +31,12 @@ namespace LanviTro.Tests
             Assert.Contains(last.text, Widgets.DrawnLabels);
             Assert.Contains(Widgets.DrawnLabels, l => l.StartsWith("在线:"));
             Assert.Contains(Widgets.DrawnLabels, l => l.StartsWith("热度:") && l != "热度:0%");
+            // A body too long for one line, with a colonist's name past the edge, is drawn whole.
+            string name = host.Map.mapPawns.FreeColonistsSpawned[0].Name.ToStringShort;
+            var longMessage = new ChatMessage("Viewer", new string('a', 400) + " " + name + " end", UnityEngine.Color.white);
+            LiveChatGameComponent.Instance.AddMessage(longMessage);
+            host.Frame();
+            Assert.Contains(longMessage.text, Widgets.DrawnLabels);
         }
 
         [Fact]
@@ -74,6 +80,9 @@ namespace LanviTro.Tests
             Assert.True(meals.stackCount < 10 || !meals.Spawned);
             Assert.True(host.UseGizmo("停止带货"));
             Assert.False(sales.isSelling);
+            LivestreamSalesManager.Instance = null; // with no manager, start selling makes one
+            Assert.True(host.UseGizmo("开始带货"));
+            Assert.True(LivestreamSalesManager.Instance.isSelling);
         }
 
         [Fact]
