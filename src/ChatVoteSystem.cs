@@ -237,9 +237,11 @@ namespace LanviTro
                     "系统", sb.ToString(), new Color(0.3f, 1f, 0.5f), false, false, null, "Vote", false, null));
             }
 
-            onVoteComplete?.Invoke(winner);
-            // The callback is dropped so it is not kept after the poll ends.
+            // The callback is dropped before it runs, so it is not kept after the poll ends and a
+            // follow-up poll that the callback starts keeps its own.
+            var callback = onVoteComplete;
             onVoteComplete = null;
+            callback?.Invoke(winner);
         }
 
         public string GetVoteStatusBarText()

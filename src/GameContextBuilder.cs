@@ -248,12 +248,12 @@ namespace LanviTro
                 }
 
                 bool isChinese = LanguageDatabase.activeLanguage.FriendlyNameEnglish.Contains("Chinese");
-                // The bands compare the enum's underlying order: above High reads as very
-                // dangerous, above Low as tense, and anything lower counts as peaceful.
+                // The bands compare the enum's underlying order: High reads as very dangerous, Low
+                // as tense, and anything lower counts as peaceful.
                 var danger = map.dangerWatcher.DangerRating;
-                if (danger > StoryDanger.High)
+                if (danger >= StoryDanger.High)
                     parts.Add(isChinese ? "非常危险！" : "Very dangerous!");
-                else if (danger > StoryDanger.Low)
+                else if (danger >= StoryDanger.Low)
                     parts.Add(isChinese ? "有些紧张" : "Somewhat tense");
                 else if (!isCompact)
                 {

@@ -56,7 +56,7 @@ namespace LanviTro
             // One horizontal anchor per gift, kept clear of the screen edges, and each label
             // jitters up to 60 px around it. Labels start 80 px above the bottom edge.
             float x = Rand.Range(80f, UI.screenWidth - 180f);
-            float y = UI.screenHeight - 80f;
+            float y = 80f;
 
             // Label count grows with scale: 1.2 gives 2 (2.4 rounded), 1.5 gives 3, 1.8 gives 4
             // (3.6 rounded), 2.5 gives 5 and 3.0 gives 6.

@@ -1008,10 +1008,11 @@ namespace LanviTro
             if (Widgets.ButtonText(new Rect(hx2, addRow.y + 2f, wDel - 2f, 22f), "+ 添加") && !string.IsNullOrEmpty(newViewerName.Trim()))
             {
                 // The add runs only when the click lands and the trimmed name is not empty. The
-                // stored personality is either the custom label or the chosen entry. The name and
-                // type are trimmed, and then the whole form returns to its defaults.
+                // stored personality is either the custom label, with the typed description as its
+                // custom prompt, or the chosen entry. The name and type are trimmed, and then the
+                // whole form returns to its defaults.
                 string personality = newViewerIsCustom ? "自定义" : personalities[newViewerPersonalityIndex];
-                CustomViewerManager.AddViewer(newViewerName.Trim(), personality, newViewerType.Trim(), newViewerFrequency);
+                CustomViewerManager.AddViewer(newViewerName.Trim(), personality, newViewerType.Trim(), newViewerFrequency, newViewerIsCustom ? newViewerCustomPrompt.Trim() : null);
                 newViewerName = "";
                 newViewerType = "";
                 newViewerPersonalityIndex = 0;

@@ -889,13 +889,14 @@ namespace LanviTro
         public static System.Collections.Generic.List<CustomViewerEntry> CustomViewers = new System.Collections.Generic.List<CustomViewerEntry>();
 
         /// <summary>
-        /// Adding always appends, so the same name can be added more than once.
+        /// Adding always appends, so the same name can be added more than once. A non-empty
+        /// customPrompt is stored as the viewer's custom personality.
         /// </summary>
-        public static void AddViewer(string name, string personality, string viewerType = "", ViewerFrequency frequency = ViewerFrequency.Normal)
+        public static void AddViewer(string name, string personality, string viewerType = "", ViewerFrequency frequency = ViewerFrequency.Normal, string customPrompt = null)
         {
             // The name goes through UsernameGenerator.FilterName before it is stored.
             name = UsernameGenerator.FilterName(name);
-            CustomViewers.Add(new CustomViewerEntry(name, personality, viewerType, frequency));
+            CustomViewers.Add(new CustomViewerEntry(name, personality, viewerType, frequency) { isCustomPersonality = !string.IsNullOrEmpty(customPrompt), customPrompt = customPrompt ?? "" });
             // Each add rewrites the pool's whole custom set, so the pool matches this list.
             SyncToViewerPool();
         }

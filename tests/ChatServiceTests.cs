@@ -19,6 +19,8 @@ namespace LanviTro.Tests
             {
                 Assert.True(host.TickUntil(() => LiveChatGameComponent.Instance.messages.Any(m => m.isAI && m.text.Contains("colonists")), 4000));
                 Assert.Contains("3 colonists", service.LastUserPrompt);
+                host.Map.dangerWatcher.DangerRating = StoryDanger.High; // as in a raid
+                Assert.Contains("Very dangerous!", GameContextBuilder.BuildContextPrompt());
             }
             finally { LanviTroSettings.UseNetworkAPI = false; }
         }

@@ -35,6 +35,9 @@ namespace LanviTro.Tests
             var host = TestGame.Start();
             Assert.True(host.RunDebugAction("测试礼物特效 (Test Gift Effect)"));
             Assert.True(GiftEffectRenderer.HasActiveEffects);
+            // Labels start near the bottom and rise; their y counts up from the bottom edge.
+            var effects = (System.Collections.IList)typeof(GiftEffectRenderer).GetField("activeEffects", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Assert.All(effects.Cast<object>(), e => Assert.True((float)e.GetType().GetField("y").GetValue(e) < (float)e.GetType().GetField("targetY").GetValue(e)));
             host.SleepMsPerTick = 0;
             Assert.True(host.TickUntil(() => !GiftEffectRenderer.HasActiveEffects, 2000));
         }

@@ -53,6 +53,13 @@ namespace LanviTro.Tests
             Assert.Contains(ViewerPoolWorldComponent.Instance.GetUserCustomViewers(), v => v.name == "ZedTheTester");
             Assert.True(host.Click("X"));
             Assert.Equal(before, CustomViewerManager.CustomViewers.Count);
+            // A custom personality keeps the description typed in its editor.
+            host.Type("RhymeBot", 1);
+            Assert.True(host.Click(GameContextBuilder.PersonalityTypesEN[0]));
+            Assert.True(host.Click("自定义人格..."));
+            host.Type("speaks only in rhymes", 3);
+            Assert.True(host.Click("+ 添加"));
+            Assert.Contains(ViewerPoolWorldComponent.Instance.GetUserCustomViewers(), v => v.name == "RhymeBot" && v.personality == "speaks only in rhymes");
             Assert.True(host.Click("General"));
             Assert.Contains("Show live chat", Widgets.DrawnLabels);
         }
@@ -131,6 +138,14 @@ namespace LanviTro.Tests
             Assert.True(host.TickUntil(() => !ChatVoteSystem.Instance.IsVoteActive, 20000));
             host.Tick(2);
             Assert.Contains(host.ChatLines(), l => preset.options.Any(o => l.Contains(o)));
+            // A poll's callback that starts a follow-up poll keeps that poll's own callback.
+            var votes = ChatVoteSystem.Instance;
+            string followUpWinner = null;
+            votes.StartVote("first", preset.options, _ => votes.StartVote("second", preset.options, w => followUpWinner = w));
+            votes.ForceEnd();
+            Assert.True(votes.TryCastPlayerVote("2"));
+            votes.ForceEnd();
+            Assert.Equal(preset.options[1], followUpWinner);
         }
 
         [Fact]
