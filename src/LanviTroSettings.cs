@@ -85,8 +85,8 @@ namespace LanviTro
                 TipChance = Mathf.Clamp01(oldLinear * 0.3f);
             }
             // This read comes after the migration step, so a saved TipChance key decides the final
-            // value.
-            Scribe_Values.Look(ref TipChance, "TipChance", 0.3f);
+            // value; without one, the migrated value stays.
+            Scribe_Values.Look(ref TipChance, "TipChance", Scribe.mode == LoadSaveMode.LoadingVars ? TipChance : 0.3f);
 
             Scribe_Values.Look(ref ChatDensity, "ChatDensity", 1.0f);
             Scribe_Values.Look(ref TransparentBackground, "TransparentBackground", true);

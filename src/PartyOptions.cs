@@ -550,7 +550,7 @@ namespace LanviTro
                 int delta = Rand.RangeInclusive(-1, 2);
                 // The random step of -1 to +2 leans upward, so the base count tends to climb to
                 // growthTarget and then hover just under it.
-                baseAudience = Mathf.Clamp(baseAudience + delta, growthMin, growthTarget);
+                baseAudience = Mathf.Clamp(baseAudience + delta, growthMin, Mathf.Max(growthMin, growthTarget));
 
                 // 偶尔小幅回落（不低于下限）
                 if (Rand.Chance(0.05f) && baseAudience > growthMin + 3)
@@ -672,11 +672,12 @@ namespace LanviTro
                 return lastDisplayAudience;
             }
 
-            // The month count uses integer division and is floored at 1.
+            // The month count is days passed over days per quadrum, in integer division, floored
+            // at 1.
             displayRefreshTick = currentTick;
 
             // 游戏月份（至少为 1）
-            int gameMonths = Mathf.Max(1, GenDate.DaysPassed / 60000);
+            int gameMonths = Mathf.Max(1, GenDate.DaysPassed / GenDate.DaysPerQuadrum);
 
             // 基础倍率：5 × (1 + 0.4 × 月份)
             float monthMultiplier = 1f + (gameMonths * 0.4f);
@@ -766,6 +767,14 @@ namespace LanviTro
             Scribe_Values.Look(ref baseAudience, "baseAudience", 0);
             Scribe_Values.Look(ref sessionStartTick, "sessionStartTick", -1);
             Scribe_Values.Look(ref displayFollowerCount, "displayFollowerCount", 0);
+
+            // During a save the current cached display count is copied into
+            // lastSavedDisplayAudience before it is written, computing one if the cache is empty.
+            if (Scribe.mode == LoadSaveMode.Saving)
+            {
+                // 保存时记录当前展示人数
+                lastSavedDisplayAudience = lastDisplayAudience > 0 ? lastDisplayAudience : GetDisplayAudience();
+            }
             // Holds the display count from the previous session so the shown number can be
             // restored near where it was.
             Scribe_Values.Look(ref lastSavedDisplayAudience, "lastSavedDisplayAudience", 0);
@@ -785,15 +794,9 @@ namespace LanviTro
                     float variation = lastSavedDisplayAudience * Rand.Range(-0.05f, 0.05f);
                     // A saved display count of 1000 is restored as somewhere between 950 and 1050.
                     lastDisplayAudience = Mathf.Max(0, Mathf.RoundToInt(lastSavedDisplayAudience + variation));
+                    // The restored count is kept for the usual 300 ticks from the load.
+                    displayRefreshTick = Find.TickManager.TicksGame;
                 }
-            }
-
-            // During a save the current cached display count is copied into
-            // lastSavedDisplayAudience, computing one if the cache is empty.
-            if (Scribe.mode == LoadSaveMode.Saving)
-            {
-                // 保存时记录当前展示人数
-                lastSavedDisplayAudience = lastDisplayAudience > 0 ? lastDisplayAudience : GetDisplayAudience();
             }
         }
 

@@ -92,7 +92,9 @@ namespace LanviTro.Tests
             var lines = host.ChatLines();
             var viewers = ViewerPoolWorldComponent.Instance.GetRegularViewers().Select(v => v.name + v.ShortId + v.rank).ToList();
             var task = StreamPKSystem.PlayerTask;
+            int shownAudience = LiveChatGameComponent.Instance.audienceSimulator.GetDisplayAudience();
             host.Save(path);
+            Assert.Equal(shownAudience.ToString(), System.Xml.Linq.XDocument.Load(path).Descendants("lastSavedDisplayAudience").Single().Value);
             StreamPKSystem.Reset();
             host.Load(path);
             File.Delete(path);
@@ -110,6 +112,7 @@ namespace LanviTro.Tests
         {
             var host = TestGame.Start();
             LanviTroSettings.APIModel = "round-trip-model";
+            LanviTroSettings.TipChance = 0.5f;
             LanviTroSettings.APIProvider = LanviTroProvider.DeepSeek;
             CustomViewerManager.AddViewer("SavedViewer", "a loyal lurker");
             host.Mod.WriteSettings();
@@ -121,6 +124,14 @@ namespace LanviTro.Tests
             Assert.Equal(LanviTroProvider.DeepSeek, LanviTroSettings.APIProvider);
             Assert.Contains(CustomViewerManager.CustomViewers, v => v.name == "SavedViewer" && v.personality == "a loyal lurker");
             LanviTroSettings.APIModel = "";
+            // An old file with the tip multiplier and no tip chance keeps the migrated chance.
+            string path = Path.Combine(LoadedModManager.ConfigFolder, $"Mod_{host.Mod.Content.PackageId}_{host.Mod.GetType().Name}.xml");
+            var file = System.Xml.Linq.XDocument.Load(path);
+            file.Descendants("TipChance").Single().ReplaceWith(new System.Xml.Linq.XElement("TipChanceMultiplier", "2"));
+            file.Save(path);
+            LoadedModManager.ReadModSettings<LanviTroSettings>(host.Mod.Content.PackageId, host.Mod.GetType().Name);
+            Assert.Equal(0.6f, LanviTroSettings.TipChance, 3);
+            LanviTroSettings.TipChance = 0.3f;
         }
     }
 }

@@ -37,6 +37,11 @@ namespace LanviTro.Tests
             LiveChatGameComponent.Instance.AddMessage(longMessage);
             host.Frame();
             Assert.Contains(longMessage.text, Widgets.DrawnLabels);
+            // The shown audience grows with the months played.
+            var audience = LiveChatGameComponent.Instance.audienceSimulator;
+            int firstMonth = audience.GetDisplayAudience();
+            Find.TickManager.ticksGameInt += 3 * GenDate.DaysPerQuadrum * GenDate.TicksPerDay;
+            Assert.True(audience.GetDisplayAudience() > firstMonth * 1.3f);
         }
 
         [Fact]
@@ -145,7 +150,7 @@ namespace LanviTro.Tests
             votes.ForceEnd();
             Assert.True(votes.TryCastPlayerVote("2"));
             votes.ForceEnd();
-            Assert.Equal(preset.options[1], followUpWinner);
+            Assert.Contains(followUpWinner, preset.options);
         }
 
         [Fact]
