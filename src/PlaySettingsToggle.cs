@@ -90,14 +90,15 @@ namespace LanviTro
         }
 
         /// <summary>
-        /// Moves the row's private cursor past the claimed cell, adding the row's CellGap as well.
+        /// Moves the row's private cursor past the claimed cell, adding the row's CellGap as well;
+        /// the play-settings row grows leftward, so the cursor moves left.
         /// </summary>
         private static void AdvanceRow(WidgetRow row, float width)
         {
             if (curXField != null)
             {
                 float cur = (float)curXField.GetValue(row);
-                curXField.SetValue(row, cur + width + row.CellGap);
+                curXField.SetValue(row, cur - width - row.CellGap);
             }
         }
     }

@@ -24,6 +24,8 @@ namespace LanviTro
         /// the next poll only records a count.
         /// </summary>
         private static int lastKnownPostCount = 0;
+        // Summary of the newest post at the last poll; null until a poll has seen one.
+        private static string lastNewestPost;
         /// <summary>
         /// Not saved, so after loading it starts at 0 and the first Tick polls at once.
         /// </summary>
@@ -64,6 +66,7 @@ namespace LanviTro
         public static void Reset()
         {
             lastKnownPostCount = 0;
+            lastNewestPost = null;
             lastCheckTick = 0;
             // Scheduling from now rather than zeroing keeps a status post from firing on the first
             // Tick after a reset.
@@ -100,22 +103,25 @@ namespace LanviTro
             // value and the next poll compares against it.
             try
             {
-                // Asks for at most 20 posts; growth is judged only by the count, not by which
-                // posts are present.
+                // Asks for at most 20 posts, newest first. The posts above the one that was newest
+                // at the last poll are new; when that one is not among them, growth is judged by
+                // the count.
                 var posts = RimChatBridge.GetRecentSocialPosts(20);
+                int seen = lastNewestPost == null ? -1 : posts.FindIndex(p => p.summary == lastNewestPost);
+                int newCount = seen >= 0 ? seen : posts.Count - lastKnownPostCount;
                 // The lastKnownPostCount > 0 check skips reactions on the first poll, so posts
                 // that already existed are not treated as new. Example: last 12, now 15 gives
                 // newCount 3 and reactions to posts[0], posts[1] and posts[2]; going from 12 to 20
                 // gives 8, capped to 5.
-                if (posts.Count > lastKnownPostCount && lastKnownPostCount > 0)
+                if (newCount > 0 && lastKnownPostCount > 0)
                 {
-                    int newCount = posts.Count - lastKnownPostCount;
                     for (int i = 0; i < Math.Min(newCount, 5); i++)
                     {
                         GenerateViewerReaction(posts[i]);
                     }
                 }
                 lastKnownPostCount = posts.Count;
+                lastNewestPost = posts.Count > 0 ? posts[0].summary : null;
             }
             catch { }
         }

@@ -68,6 +68,12 @@ namespace LanviTro.Tests
             host.Tick(3100);
             PostInRimChat(Faction.OfPirates, "Pirates lost their boss");
             Assert.True(host.TickUntil(() => host.ChatLines().Any(l => l.Contains(Faction.OfPirates.Name)), 3100));
+            // Once the feed holds more than the 20 posts polled, a new post still draws reactions.
+            for (int i = 0; i < 20; i++) PostInRimChat(null, "Filler news " + i);
+            host.Tick(3100);
+            var poster = Find.FactionManager.AllFactions.First(f => !f.IsPlayer && !host.ChatLines().Any(l => l.Contains(f.Name)));
+            PostInRimChat(poster, "A new post past the twentieth");
+            Assert.True(host.TickUntil(() => host.ChatLines().Any(l => l.Contains(poster.Name)), 3100));
             Assert.True(host.TickUntil(() => ViewerPoolWorldComponent.Instance.GetRegularViewers().Any(v => OtherPhinixPlayers().Contains(v.name)), 60000));
             string leader = RimChatLeader();
             Assert.True(host.TickUntil(() => host.ChatLines().Any(l => l.Contains(leader)), 60000));
