@@ -661,7 +661,7 @@ namespace LanviTro
         private static string TrySpoilFood(Map map)
         {
             var food = map.listerThings.ThingsInGroup(ThingRequestGroup.FoodSource)
-                .Where(t => t.GetInnerIfMinified() != t && t.Spawned && t.Faction == Faction.OfPlayer)
+                .Where(t => t.GetInnerIfMinified() == t && t.Spawned && t.Faction == Faction.OfPlayer)
                 .ToList();
 
             if (food.Count == 0) return null;

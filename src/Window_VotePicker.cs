@@ -111,10 +111,11 @@ namespace LanviTro
             }
 
             Widgets.EndScrollView();
-            // Font, anchor and colour are global IMGUI state; restoring the defaults keeps later
-            // UI from drawing with this window's tiny font or tint.
+            // Font, anchor, word wrap and colour are global IMGUI state; restoring the defaults
+            // keeps later UI from drawing with this window's tiny font, unwrapped labels or tint.
             Text.Font = GameFont.Small;
             Text.Anchor = TextAnchor.UpperLeft;
+            Text.WordWrap = true;
             GUI.color = UnityEngine.Color.white;
         }
     }

@@ -62,6 +62,17 @@ namespace LanviTro.Tests
         }
 
         [Fact]
+        public void AntiFanSabotageCanSpoilTheColonyFood()
+        {
+            var host = TestGame.Start();
+            var meals = LanviTroExample.Host.MakeStack(DefDatabase<ThingDef>.GetNamed("MealSimple"), 20);
+            GenSpawn.Spawn(meals, new IntVec3(24, 0, 25), host.Map);
+            meals.SetFaction(Faction.OfPlayer);
+            var spoilFood = typeof(StreamInteractionSystem).GetMethod("TrySpoilFood", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.NotNull(spoilFood.Invoke(null, new object[] { host.Map }));
+        }
+
+        [Fact]
         public void PublicApiPostsIntoTheLiveChat()
         {
             TestGame.Start();

@@ -137,6 +137,7 @@ namespace LanviTro.Tests
             Assert.True(host.Click("UI/Icons/ChatBubble"));
             var preset = VoteTopicPresets.AllPresets[0];
             Assert.True(host.Click(preset.title));
+            Assert.True(Text.WordWrap); // the picker leaves labels wrapping as it found them
             Assert.True(ChatVoteSystem.Instance.IsVoteActive);
             Assert.Equal(preset.title, ChatVoteSystem.Instance.VoteTitle);
             Assert.True(ChatVoteSystem.Instance.TryCastPlayerVote("1"));
