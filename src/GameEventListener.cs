@@ -291,7 +291,8 @@ namespace LanviTro
             // Example: after a clear at tick 1000, a text at 1200 is recorded and the same text at
             // 1500 is dropped. At 1700 the gap exceeds 600, so the set is emptied and the text
             // passes again.
-            if (currentTick - lastMessageCleanupTick > 600)
+            // A tick below the last clear (a new or loaded game) clears the set too.
+            if (currentTick - lastMessageCleanupTick > 600 || currentTick < lastMessageCleanupTick)
             {
                 recentMessages.Clear();
                 lastMessageCleanupTick = currentTick;
@@ -346,7 +347,7 @@ namespace LanviTro
                 notice = "noBed";
                 textImpact = 0.5f;
             }
-            else if (text.Contains("生病") || text.Contains("疾病") || lower.Contains("disease") || lower.Contains("sick") || lower.Contains("ill"))
+            else if (text.Contains("生病") || text.Contains("疾病") || lower.Contains("disease") || lower.Contains("sick") || System.Text.RegularExpressions.Regex.IsMatch(lower, @"\bill\b"))
             {
                 notice = "sick";
                 textImpact = 0.6f;
@@ -396,7 +397,7 @@ namespace LanviTro
             // The method limits its own rate, so it can be called on every tick. Only one call per
             // 600 ticks reads the weather and season.
             int currentTick = Find.TickManager.TicksGame;
-            if (currentTick - lastSeasonCheckTick < 600)
+            if (currentTick - lastSeasonCheckTick < 600 && currentTick >= lastSeasonCheckTick)
             {
                 return;
             }

@@ -138,8 +138,9 @@ namespace LanviTro
         /// <summary>
         /// Placeholders are filled only when a current map exists. {day} is the day of the year and
         /// {wealth} is total wealth without decimals. {threat} picks one of three words by
-        /// DangerRating: above 2 the strongest, above 1 the middle one. {pawn} and {mood} come from
-        /// one random free colonist; mood above 0.7 counts as good and above 0.4 as middling.
+        /// DangerRating: 2 (High) the strongest, 1 the middle one. {pawn} and {mood} come from
+        /// one random free colonist; mood above 0.7 counts as good and above 0.4 as middling. The
+        /// words are English unless the active language is Chinese.
         /// Without a map or a colonist, {pawn}, {mood} and {threat} get fixed defaults, while
         /// {day}, {wealth}, {weather} and {colonistCount} stay as literal text.
         /// </summary>
@@ -147,6 +148,7 @@ namespace LanviTro
         {
             var map = Find.CurrentMap;
             var result = new System.Text.StringBuilder(template);
+            bool isCN = LanguageDatabase.activeLanguage.FriendlyNameEnglish.Contains("Chinese");
 
             if (map != null)
             {
@@ -160,7 +162,7 @@ namespace LanviTro
                 result.Replace("{season}", seasonStr);
 
                 var danger = map.dangerWatcher.DangerRating;
-                string threatStr = (int)danger > 2 ? "强敌" : ((int)danger > 1 ? "敌人" : "和平");
+                string threatStr = (int)danger >= 2 ? (isCN ? "强敌" : "strong enemy") : ((int)danger >= 1 ? (isCN ? "敌人" : "enemy") : (isCN ? "和平" : "peace"));
                 result.Replace("{threat}", threatStr);
 
                 var pawn = map.mapPawns.FreeColonistsSpawned.RandomElementWithFallback();
@@ -169,17 +171,17 @@ namespace LanviTro
                     result.Replace("{pawn}", pawn.Name?.ToStringShort ?? "???");
                     // A colonist with no mood need counts as 0.5, which falls in the middle band.
                     float mood = pawn.needs?.mood?.CurLevelPercentage ?? 0.5f;
-                    string moodStr = mood > 0.7f ? "不错" : (mood > 0.4f ? "一般" : "很差");
+                    string moodStr = mood > 0.7f ? (isCN ? "不错" : "good") : (mood > 0.4f ? (isCN ? "一般" : "okay") : (isCN ? "很差" : "bad"));
                     result.Replace("{mood}", moodStr);
                 }
             }
 
             if (result.ToString().Contains("{pawn}"))
-                result.Replace("{pawn}", "主播");
+                result.Replace("{pawn}", isCN ? "主播" : "streamer");
             if (result.ToString().Contains("{mood}"))
-                result.Replace("{mood}", "一般");
+                result.Replace("{mood}", isCN ? "一般" : "okay");
             if (result.ToString().Contains("{threat}"))
-                result.Replace("{threat}", "敌人");
+                result.Replace("{threat}", isCN ? "敌人" : "enemy");
 
             return result.ToString();
         }

@@ -19,6 +19,10 @@ namespace LanviTro.Tests
             {
                 Assert.True(host.TickUntil(() => LiveChatGameComponent.Instance.messages.Any(m => m.isAI && m.text.Contains("colonists")), 4000));
                 Assert.Contains("3 colonists", service.LastUserPrompt);
+                // A message with "will" in it is no sickness.
+                Assert.True(host.TickUntil(() => AIProviderManager.IsAvailable, 2000));
+                Messages.Message("Everyone will rest tonight", RimWorld.MessageTypeDefOf.NeutralEvent);
+                Assert.Contains("eventType: notice", AIProviderManager.LastUserPrompt);
                 host.Map.dangerWatcher.DangerRating = StoryDanger.High; // as in a raid
                 Assert.Contains("Very dangerous!", GameContextBuilder.BuildContextPrompt());
             }

@@ -165,6 +165,9 @@ namespace LanviTro.Tests
             host.Type("Building a castle");
             Assert.True(host.Click("💾 保存"));
             Assert.Equal("Building a castle", StreamTitleManager.GetDisplayTitle());
+            // English titles take English mood and threat words.
+            var titles = Enumerable.Range(0, 200).Select(_ => StreamTitleManager.GenerateRandomTitle()).ToList();
+            Assert.DoesNotContain(titles, t => new[] { "和平", "敌人", "不错", "一般", "很差" }.Any(t.Contains));
         }
     }
 }
