@@ -246,7 +246,7 @@ namespace LanviTro
                         fireworkParticles.Add(new FireworkParticle
                         {
                             x = rocketX + Rand.Range(-15f, 15f),
-                            y = rocketY + 30f,
+                            y = UI.screenHeight - rocketY - 30f, // particle y counts from the bottom
                             velocityX = Rand.Range(-30f, 30f),
                             velocityY = Rand.Range(20f, 60f),
                             scale = Rand.Range(0.4f, 0.8f),

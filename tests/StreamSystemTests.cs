@@ -25,6 +25,15 @@ namespace LanviTro.Tests
                 }
                 Assert.True(host.Map.listerThings.ThingsOfDef(ThingDefOf.Silver).Sum(t => t.stackCount) > silver);
                 Assert.True(host.Letters().Count > letters);
+                // A super rocket's flame trail follows the rocket up from the bottom of the screen.
+                TipEffectHandler.rocketEffects.Clear();
+                TipEffectHandler.fireworkParticles.Clear();
+                TipEffectHandler.TriggerSuperRocketEffect("Rocketeer");
+                UnityEngine.Time.Advance(1f);
+                TipEffectHandler.UpdateAndDraw();
+                var trail = TipEffectHandler.fireworkParticles.Where(p => p.isRocketTrail && p.lifespan < 1f).ToList(); // not the spark burst
+                Assert.NotEmpty(trail);
+                Assert.All(trail, p => Assert.True(UI.screenHeight - p.y > UI.screenHeight / 2f));
             }
             finally { LanviTroSettings.TipChance = chance; }
         }
