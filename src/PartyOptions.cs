@@ -957,7 +957,8 @@ namespace LanviTro
 
         /// <summary>
         /// Writes one line per entry with six pipe-separated fields: name, personality, frequency
-        /// index, custom flag, custom prompt, viewer type.
+        /// index, custom flag, custom prompt, viewer type. A backslash, pipe or line break inside a
+        /// field is written as \\, \| or \n / \r, so every field reads back whole.
         /// </summary>
         public static string ExportToString()
         {
@@ -966,9 +967,34 @@ namespace LanviTro
             {
                 // The flag is written by bool.ToString as True or False, which bool.TryParse reads
                 // back on import. Example line: Ann|cheerful|1|False||fan.
-                sb.AppendLine($"{entry.name}|{entry.personality}|{ViewerFrequencyHelper.ToIndex(entry.frequency)}|{entry.isCustomPersonality}|{entry.customPrompt ?? ""}|{entry.viewerType ?? ""}");
+                sb.AppendLine($"{EscapeField(entry.name)}|{EscapeField(entry.personality)}|{ViewerFrequencyHelper.ToIndex(entry.frequency)}|{entry.isCustomPersonality}|{EscapeField(entry.customPrompt)}|{EscapeField(entry.viewerType)}");
             }
             return sb.ToString();
+        }
+
+        private static string EscapeField(string field) =>
+            (field ?? "").Replace("\\", "\\\\").Replace("|", "\\|").Replace("\n", "\\n").Replace("\r", "\\r");
+
+        /// <summary>
+        /// Splits an exported line on the pipes that ExportToString did not escape, undoing its
+        /// escapes.
+        /// </summary>
+        private static string[] SplitFields(string line)
+        {
+            var fields = new System.Collections.Generic.List<string>();
+            var field = new System.Text.StringBuilder();
+            for (int c = 0; c < line.Length; c++)
+            {
+                if (line[c] == '\\' && c + 1 < line.Length)
+                {
+                    char next = line[++c];
+                    field.Append(next == 'n' ? '\n' : next == 'r' ? '\r' : next);
+                }
+                else if (line[c] == '|') { fields.Add(field.ToString()); field.Clear(); }
+                else field.Append(line[c]);
+            }
+            fields.Add(field.ToString());
+            return fields.ToArray();
         }
 
         /// <summary>
@@ -985,9 +1011,9 @@ namespace LanviTro
             var lines = data.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
             foreach (var line in lines)
             {
-                var parts = line.Split('|');
+                var parts = SplitFields(line);
                 // Lines with fewer than three fields are skipped without notice; a non-numeric
-                // third field makes int.Parse throw, ending the import part way.
+                // third field reads as index 1, the default a save without the key gets.
                 if (parts.Length >= 3)
                 {
                     // Fields 4 to 6 are optional; a missing or unparsable flag counts as false,
@@ -996,7 +1022,7 @@ namespace LanviTro
                     {
                         name = parts[0],
                         personality = parts[1],
-                        frequency = ViewerFrequencyHelper.FromIndex(int.Parse(parts[2])),
+                        frequency = ViewerFrequencyHelper.FromIndex(int.TryParse(parts[2], out var freqIdx) ? freqIdx : 1),
                         isCustomPersonality = parts.Length > 3 && bool.TryParse(parts[3], out var isCustom) && isCustom,
                         customPrompt = parts.Length > 4 ? parts[4] : "",
                         viewerType = parts.Length > 5 ? parts[5] : ""

@@ -62,9 +62,17 @@ namespace LanviTro.Tests
             host.Type("RhymeBot", 1);
             Assert.True(host.Click(GameContextBuilder.PersonalityTypesEN[0]));
             Assert.True(host.Click("自定义人格..."));
-            host.Type("speaks only in rhymes", 3);
+            const string prompt = "rhymes | riddles\nall day";
+            host.Type(prompt, 3);
             Assert.True(host.Click("+ 添加"));
-            Assert.Contains(ViewerPoolWorldComponent.Instance.GetUserCustomViewers(), v => v.name == "RhymeBot" && v.personality == "speaks only in rhymes");
+            Assert.Contains(ViewerPoolWorldComponent.Instance.GetUserCustomViewers(), v => v.name == "RhymeBot" && v.personality == prompt);
+            // Export and import keep a pipe and a line break in a field; a bad frequency does not stop the import.
+            Assert.True(host.Click("导出观众到剪贴板"));
+            Assert.True(host.Click("从剪贴板导入"));
+            Assert.Contains(ViewerPoolWorldComponent.Instance.GetUserCustomViewers(), v => v.name == "RhymeBot" && v.personality == prompt);
+            UnityEngine.GUIUtility.systemCopyBuffer = "Oddly|chatty|often";
+            Assert.True(host.Click("从剪贴板导入"));
+            Assert.Contains(ViewerPoolWorldComponent.Instance.GetUserCustomViewers(), v => v.name == "Oddly");
             Assert.True(host.Click("General"));
             Assert.Contains("Show live chat", Widgets.DrawnLabels);
         }
