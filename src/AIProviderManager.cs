@@ -794,6 +794,8 @@ namespace LanviTro
                 {
                     int start = responseText.IndexOf("\"", contentIndex + 9) + 1;
                     int end = responseText.IndexOf("\"", start);
+                    // A quote after a backslash is part of the content, so the scan moves past it.
+                    while (end > start && responseText[end - 1] == '\\') end = responseText.IndexOf("\"", end + 1);
                     // start > 0 rejects a missing opening quote (IndexOf -1 plus 1 gives 0), and
                     // end > start rejects a missing closing quote or an empty value.
                     if (start > 0 && end > start)

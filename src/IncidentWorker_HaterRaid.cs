@@ -57,7 +57,9 @@ namespace LanviTro
             }
 
             IntVec3 spawnCell;
-            RCellFinder.TryFindRandomPawnEntryCell(out spawnCell, map, CellFinder.EdgeRoadChance_Animal, false, null);
+            // With no reachable edge cell the incident fails rather than spawning at a corner.
+            if (!RCellFinder.TryFindRandomPawnEntryCell(out spawnCell, map, CellFinder.EdgeRoadChance_Animal, false, null))
+                return false;
             // Every raider spawns on the same cell.
             foreach (Pawn raider in raiders)
             {

@@ -70,7 +70,9 @@ namespace LanviTro
             }
 
             IntVec3 spawnCell;
-            RCellFinder.TryFindRandomPawnEntryCell(out spawnCell, map, CellFinder.EdgeRoadChance_Friendly, false, null);
+            // With no reachable edge cell the incident fails rather than spawning at a corner.
+            if (!RCellFinder.TryFindRandomPawnEntryCell(out spawnCell, map, CellFinder.EdgeRoadChance_Friendly, false, null))
+                return false;
             GenSpawn.Spawn(pawn, spawnCell, map);
 
             // The letter shows "viewerName(Full Name)", the same format as the stalker letter.

@@ -110,10 +110,10 @@ namespace LanviTro
             if (pool == null) return new List<ViewerIdentity>();
 
             var regular = pool.GetRegularViewers();
-            // An ascending sort on a negated key puts higher rank first, then more messages: rank
-            // 2 with 50 messages gives -2050, ahead of rank 1 with 900 at -1900. SortBy reorders
-            // the list returned by GetRegularViewers in place.
-            regular.SortBy(v => -(int)v.rank * 1000 - v.messageCount);
+            // Ascending sorts on negated keys put higher rank first, then more messages: rank 2
+            // with 50 messages is ahead of rank 1 with 1200. SortBy reorders the list returned by
+            // GetRegularViewers in place.
+            regular.SortBy(v => -(int)v.rank, v => -v.messageCount);
             // A count of zero or less yields an empty list.
             return regular.Take(Math.Min(count, regular.Count)).ToList();
         }

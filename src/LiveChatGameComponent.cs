@@ -353,13 +353,13 @@ namespace LanviTro
                     // the lost chatter volume.
                     if (LanviTroSettings.LocalTemplateMode == 2 && AIProviderManager.IsAIEnabled)
                     {
-                        // These values replace the audience-based base entirely in AI-only mode:
-                        // 180 ticks while a request is pending, or 300 while the provider is
-                        // unavailable.
+                        // In AI-only mode the audience-based base is stretched to at least 180
+                        // ticks while a request is pending, or 300 while the provider is
+                        // unavailable; a longer base stays.
                         if (AIProviderManager.IsRequestInFlight)
-                            idleBase = 180f;
+                            idleBase = Mathf.Max(idleBase, 180f);
                         else if (!AIProviderManager.IsAvailable)
-                            idleBase = 300f;
+                            idleBase = Mathf.Max(idleBase, 300f);
                     }
                     float interval;
                     if (sessionElapsed < WarmupTicks)
@@ -706,10 +706,12 @@ namespace LanviTro
 
         /// <summary>
         /// Three separate viewer picks, each with its own greeting template, all tinted light blue
-        /// like the Greeting category.
+        /// like the Greeting category. A chat that already has lines (a loaded game, or a new game
+        /// greeted by FinalizeInit) gets none.
         /// </summary>
         private void GenerateGreetings()
         {
+            if (messages.Count > 0) return;
             for (int i = 0; i < 3; i++)
             {
                 string msg = LocalTemplateProvider.GetRandomMessageForCategory("Greeting");

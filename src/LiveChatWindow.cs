@@ -974,9 +974,9 @@ namespace LanviTro
                 // right-clicks are ignored.
                 if (inputRectCached)
                 {
-                    // Input.mousePosition has its origin at the bottom-left, so y is flipped to
-                    // the top-left origin that windowRect uses.
-                    Vector2 mousePos = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+                    // The mouse in interface units with the top-left origin that windowRect uses
+                    // (Input.mousePosition is in pixels from the bottom-left).
+                    Vector2 mousePos = UI.MousePositionOnUIInverted;
                     // Click outside the window always unfocuses
                     if (!windowRect.Contains(mousePos))
                     {

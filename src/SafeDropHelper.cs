@@ -84,9 +84,9 @@ namespace LanviTro
             if (map == null || things == null || things.Count == 0) return;
             
             IntVec3 dropCell = GetBestDropCell(map);
-            // A default preferredCell is (0,0,0), which IsValid accepts, so the map centre is
-            // reached only when the caller passes an invalid cell.
-            if (!dropCell.IsValid)
+            // A default preferredCell is (0,0,0), the map corner, which IsValid accepts; it counts
+            // as no preference, so the map centre is used.
+            if (!dropCell.IsValid && preferredCell != default(IntVec3))
                 dropCell = preferredCell;
             if (!dropCell.IsValid)
                 dropCell = map.Center;

@@ -464,8 +464,8 @@ namespace LanviTro
             }
 
             // Uses the duel's day-based deadline, not PKTask.IsExpired, and times out only while
-            // neither side is marked completed or failed.
-            if (pkStartTick + pkDurationTicks < Find.TickManager.TicksGame)
+            // neither side is marked completed or failed and the duel was not just resolved above.
+            if (pkActive && pkStartTick + pkDurationTicks < Find.TickManager.TicksGame)
             {
                 bool pc = playerTask?.completed ?? false, pf = playerTask?.failed ?? false;
                 bool oc = opponentTask?.completed ?? false, of = opponentTask?.failed ?? false;

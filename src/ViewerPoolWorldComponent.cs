@@ -487,12 +487,14 @@ namespace LanviTro
         public void PruneInactiveViewers()
         {
             int pruneThreshold = 180000;
+            // RemoveAll keeps Count until it ends, so the removals are counted here to hold the floor.
+            int removed = 0;
             regularViewers.RemoveAll(v =>
                 !v.isStockCharacter &&
                 !v.isUserCustom &&
                 !v.isTransient &&
                 Find.TickManager.TicksGame - v.lastMessageTick > pruneThreshold &&
-                regularViewers.Count > BaseMinViewers);
+                regularViewers.Count - removed > BaseMinViewers && ++removed > 0);
         }
 
         public string GetViewerStats()

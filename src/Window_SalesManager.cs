@@ -242,6 +242,13 @@ namespace LanviTro
                         // the ones on the map at that moment.
                         var usable = Find.CurrentMap?.listerThings?.ThingsOfDef(ThingDefOf.Silver);
                         if (usable == null) return;
+                        // Less silver than the cost at this moment takes nothing and grants nothing.
+                        int silverNow = usable.Sum(s => s.stackCount);
+                        if (silverNow < cost)
+                        {
+                            Messages.Message("LanviTro_NotEnoughSilver".Translate(cost, silverNow), MessageTypeDefOf.RejectInput);
+                            return;
+                        }
                         int remaining = cost;
                         var toDestroy = new System.Collections.Generic.List<Thing>();
                         // Loops over a copy of the lister's list, so splitting stacks inside the

@@ -27,6 +27,7 @@ namespace Verse
     {
         public static int screenWidth => Screen.width;
         public static int screenHeight => Screen.height;
+        public static Vector2 MousePositionOnUIInverted => new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
         public static void UnfocusCurrentControl() { GUI.focusedControl = ""; }
     }
 
@@ -53,6 +54,13 @@ namespace Verse
         public static void SortBy<T, TSort>(this List<T> list, Func<T, TSort> selector) where TSort : IComparable<TSort>
         {
             var sorted = list.OrderBy(selector).ToList();
+            list.Clear();
+            list.AddRange(sorted);
+        }
+
+        public static void SortBy<T, TSort, TThen>(this List<T> list, Func<T, TSort> selector, Func<T, TThen> thenBy) where TSort : IComparable<TSort> where TThen : IComparable<TThen>
+        {
+            var sorted = list.OrderBy(selector).ThenBy(thenBy).ToList();
             list.Clear();
             list.AddRange(sorted);
         }

@@ -28,7 +28,7 @@ namespace LanviTro.Tests
             LanviTroAPI.AddHeat(0.5f);
             host.Frame();
             var last = LiveChatGameComponent.Instance.messages.Last();
-            Assert.Contains(last.text, Widgets.DrawnLabels);
+            Assert.Contains(last.text, string.Concat(Widgets.DrawnLabels)); // names in it are drawn as runs of their own
             Assert.Contains(Widgets.DrawnLabels, l => l.StartsWith("在线:"));
             Assert.Contains(Widgets.DrawnLabels, l => l.StartsWith("热度:") && l != "热度:0%");
             // A body too long for one line, with a colonist's name past the edge, is drawn whole.
