@@ -157,7 +157,8 @@ namespace LanviTro
                 // Body width is measured against the prefix that the row's draw routine puts before
                 // it, and event rows in the Small font that DrawEventMessage draws them in.
                 bool isTip = !msg.isPlayer && !msg.isOnCall && msg.messageType == ChatMessageType.Tip;
-                if (!msg.isPlayer && !msg.isOnCall && !isTip && (msg.category == "Event" || msg.category == "System" || msg.username == "系统"))
+                bool isEvent = !msg.isPlayer && !msg.isOnCall && !isTip && (msg.category == "Event" || msg.category == "System" || msg.username == "系统");
+                if (isEvent)
                     Text.Font = GameFont.Small;
                 float prefixW = Text.CalcSize((msg.isPlayer ? "▸ " : msg.isOnCall ? "[MIC] " : isTip ? GetTipIcon(msg.tipTier) : msg.isAI ? "✦ " : "") + msg.username + ": ").x + (isTip ? 2f : 0f);
                 float textWidth = rect.width - padding * 2 - prefixW;
@@ -210,7 +211,7 @@ namespace LanviTro
                 {
                     DrawTipMessage(msg, rect, y, lineH, alpha, padding, font, textWidth);
                 }
-                else if (msg.category == "Event" || msg.category == "System" || msg.username == "系统")
+                else if (isEvent)
                 {
                     // Event routing needs category "Event" or "System", or the username "系统",
                     // matched by exact string equality.
