@@ -388,11 +388,20 @@ namespace LanviTro
         /// </summary>
         private static void DrawHighlightedText(string text, float x, float y, float width, float lineH, float alpha, ChatMessage msg)
         {
+            // A body wider than one line is drawn as one wrapped label, as its row height was
+            // measured, so no text after the edge is lost; it then has no highlighting and is
+            // not split into runs.
+            if (Text.CalcSize(text).x > width)
+            {
+                GUI.color = new Color(1, 1, 1, alpha);
+                Widgets.Label(new Rect(x, y, width, lineH), text);
+                return;
+            }
             int frame = Time.frameCount;
             var segments = msg.cachedSegments;
             // Runs are parsed again when the message has none yet (DrawMessages drops them each
-            // frame it measures the row), or when its cacheFrame, the
-            // stamp DrawMessages sets while measuring height, is from another frame.
+            // frame it measures the row), or when its cacheFrame, the stamp DrawMessages sets
+            // while measuring height, is from another frame.
             if (segments == null || msg.cacheFrame != frame)
             {
                 var pawnNames = GetPawnNames();
@@ -401,14 +410,6 @@ namespace LanviTro
             }
             float curX = x;
             Color defaultColor = new Color(1, 1, 1, alpha);
-            // A body wider than one line is drawn as one wrapped label, as its row height was
-            // measured, so no text after the edge is lost; it then has no highlighting.
-            if (Text.CalcSize(text).x > width)
-            {
-                GUI.color = defaultColor;
-                Widgets.Label(new Rect(x, y, width, lineH), text);
-                return;
-            }
 
             for (int i = 0; i < segments.Count; i++)
             {
