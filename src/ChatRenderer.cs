@@ -24,10 +24,10 @@ namespace LanviTro
         /// </summary>
         public enum SegmentType { None, PawnName, Keyword }
         /// <summary>
-        /// One run of message text produced by ParseSegments; isHighlight holds a SegmentType, so a
-        /// run can be plain, a colonist name or a keyword.
+        /// One run of message text produced by ParseSegments; its segmentType says whether the
+        /// run is plain, a colonist name or a keyword.
         /// </summary>
-        public class TextSegment { public string text; public SegmentType isHighlight; }
+        public class TextSegment { public string text; public SegmentType segmentType; }
 
         // 消息类型颜色（非tip类）
         private static readonly Color ColorPraise = new Color(0.4f, 0.9f, 0.4f);
@@ -419,9 +419,9 @@ namespace LanviTro
                 if (curX >= x + width) break;
 
                 Color color;
-                if (seg.isHighlight == SegmentType.PawnName)
+                if (seg.segmentType == SegmentType.PawnName)
                     color = new Color(HighlightPawnName.r, HighlightPawnName.g, HighlightPawnName.b, alpha);
-                else if (seg.isHighlight == SegmentType.Keyword)
+                else if (seg.segmentType == SegmentType.Keyword)
                     color = new Color(HighlightKeyword.r, HighlightKeyword.g, HighlightKeyword.b, alpha);
                 else
                     color = defaultColor;
@@ -480,7 +480,7 @@ namespace LanviTro
             {
                 // Empty or null text still yields one empty plain segment, so callers never get an
                 // empty list.
-                result.Add(new TextSegment { text = "", isHighlight = SegmentType.None });
+                result.Add(new TextSegment { text = "", segmentType = SegmentType.None });
                 return result;
             }
 
@@ -521,16 +521,16 @@ namespace LanviTro
 
                 if (bestPos < 0)
                 {
-                    result.Add(new TextSegment { text = text.Substring(pos), isHighlight = SegmentType.None });
+                    result.Add(new TextSegment { text = text.Substring(pos), segmentType = SegmentType.None });
                     break;
                 }
 
                 if (bestPos > pos)
-                    result.Add(new TextSegment { text = text.Substring(pos, bestPos - pos), isHighlight = SegmentType.None });
+                    result.Add(new TextSegment { text = text.Substring(pos, bestPos - pos), segmentType = SegmentType.None });
 
                 // Example: "GG RIP" gives GG, a plain space and RIP as keywords; "66666" gives
                 // 6666 as a keyword and a plain 6.
-                result.Add(new TextSegment { text = text.Substring(bestPos, bestLen), isHighlight = bestType });
+                result.Add(new TextSegment { text = text.Substring(bestPos, bestLen), segmentType = bestType });
                 // The next search starts right after the match, so matches never overlap.
                 pos = bestPos + bestLen;
             }

@@ -237,7 +237,7 @@ namespace LanviTro
             // At 60000 ticks per day, tick 185000 gives day 3. The same reset runs in
             // TryPostStreamEventToSocialCircle because either path can be the first to post on a
             // new day.
-            int currentDay = Find.TickManager.TicksGame / 60000;
+            int currentDay = Find.TickManager.TicksGame / GenDate.TicksPerDay;
             if (currentDay != lastDayChecked)
             {
                 streamEventsToday = 0;
@@ -291,7 +291,7 @@ namespace LanviTro
             // posted and the counter is left untouched.
             if (map == null) return;
 
-            int currentDay = Find.TickManager.TicksGame / 60000;
+            int currentDay = Find.TickManager.TicksGame / GenDate.TicksPerDay;
             if (currentDay != lastDayChecked)
             {
                 streamEventsToday = 0;

@@ -48,8 +48,7 @@ namespace LanviTro
             requiredCount = required;
             currentCount = 0;
             startTick = Find.TickManager.TicksGame;
-            // Uses 2500 ticks per in-game hour, so 24 hours becomes 60000 ticks.
-            durationTicks = durationHours * 2500;
+            durationTicks = durationHours * GenDate.TicksPerHour;
             completed = false;
             failed = false;
         }
@@ -67,7 +66,7 @@ namespace LanviTro
         /// so 4999 ticks left reads as 1 hour.
         /// </summary>
         public int RemainingTicks => Math.Max(0, startTick + durationTicks - Find.TickManager.TicksGame);
-        public int RemainingHours => RemainingTicks / 2500;
+        public int RemainingHours => RemainingTicks / GenDate.TicksPerHour;
 
         public void ExposeData()
         {
@@ -142,11 +141,11 @@ namespace LanviTro
         public static Faction OpponentFaction => opponentFaction;
         public static string OpponentName => opponentName;
         /// <summary>
-        /// Divides by PKCheckIntervalTicks, which equals one hour of ticks; for example, 70000
-        /// ticks left gives 28 hours, while RemainingDays gives 1.
+        /// Whole hours left; for example, 70000 ticks left gives 28 hours, while RemainingDays
+        /// gives 1.
         /// </summary>
-        public static int RemainingHours => pkActive ? Math.Max(0, (pkStartTick + pkDurationTicks - Find.TickManager.TicksGame) / PKCheckIntervalTicks) : 0;
-        public static int RemainingDays => pkActive ? Math.Max(0, (pkStartTick + pkDurationTicks - Find.TickManager.TicksGame) / 60000) : 0;
+        public static int RemainingHours => pkActive ? Math.Max(0, (pkStartTick + pkDurationTicks - Find.TickManager.TicksGame) / GenDate.TicksPerHour) : 0;
+        public static int RemainingDays => pkActive ? Math.Max(0, (pkStartTick + pkDurationTicks - Find.TickManager.TicksGame) / GenDate.TicksPerDay) : 0;
 
         /// <summary>
         /// Clears the duel itself, but keeps pkStartTick, pkDurationTicks and nextPKCheckTick, so
@@ -168,9 +167,9 @@ namespace LanviTro
         /// </summary>
         private static void TryAutoTriggerPK()
         {
-            // On first use, the first real check is pushed 60000 ticks (one day) ahead.
+            // On first use, the first real check is pushed one day ahead.
             if (nextPKCheckTick <= 0)
-                nextPKCheckTick = Find.TickManager.TicksGame + 60000;
+                nextPKCheckTick = Find.TickManager.TicksGame + GenDate.TicksPerDay;
             if (Find.TickManager.TicksGame < nextPKCheckTick) return;
             // Rescheduled before any condition is tested, so a failed condition costs a full
             // hour's wait rather than being retried on the next tick.
@@ -225,9 +224,9 @@ namespace LanviTro
             opponentFaction = faction;
             opponentName = faction.Name ?? "敌对主播";
             pkStartTick = Find.TickManager.TicksGame;
-            // The duel deadline is counted in whole days of 60000 ticks and is independent of the
+            // The duel deadline is counted in whole days and is independent of the
             // 24 to 48 hour durations stored in the tasks.
-            pkDurationTicks = durationDays * 60000;
+            pkDurationTicks = durationDays * GenDate.TicksPerDay;
             killCountThisPK = 0;
             tameCountThisPK = 0;
 

@@ -217,8 +217,7 @@ namespace LanviTro
 
             // 自动换 → 按间隔刷新（游戏内时间）
             int currentTick = Find.TickManager?.TicksGame ?? 0;
-            // 60000 ticks per in-game day divided by 24 gives 2500 ticks per hour.
-            float pollIntervalTicks = LanviTroSettings.AutoChangeTitleHours * 60000f / 24f;
+            float pollIntervalTicks = LanviTroSettings.AutoChangeTitleHours * GenDate.TicksPerDay / 24f;
             if (string.IsNullOrEmpty(cachedDefaultTitle) || (currentTick - cachedDefaultTitleTick) > pollIntervalTicks)
             {
                 cachedDefaultTitle = GenerateRandomTitle();
