@@ -445,7 +445,7 @@ namespace LanviTro
 
             // The comparison uses the enum's integer order, so every rank declared after Fan also
             // qualifies.
-            var highRankViewers = pool.GetRegularViewers().Where(v => (int)v.rank >= (int)ViewerRank.Fan).ToList();
+            var highRankViewers = pool.GetRegularViewers().Where(v => v.rank >= ViewerRank.Fan).ToList();
             if (highRankViewers.Count == 0)
             {
                 Messages.Message("没有高等级观众可以脱粉", RimWorld.MessageTypeDefOf.RejectInput);

@@ -138,7 +138,7 @@ namespace LanviTro
         /// <summary>
         /// Placeholders are filled only when a current map exists. {day} is the day of the year and
         /// {wealth} is total wealth without decimals. {threat} picks one of three words by
-        /// DangerRating: 2 (High) the strongest, 1 the middle one. {pawn} and {mood} come from
+        /// DangerRating: High the strongest, Low the middle one. {pawn} and {mood} come from
         /// one random free colonist; mood above 0.7 counts as good and above 0.4 as middling. The
         /// words are English unless the active language is Chinese.
         /// Without a map or a colonist, {pawn}, {mood} and {threat} get fixed defaults, while
@@ -162,7 +162,7 @@ namespace LanviTro
                 result.Replace("{season}", seasonStr);
 
                 var danger = map.dangerWatcher.DangerRating;
-                string threatStr = (int)danger >= 2 ? (isCN ? "强敌" : "strong enemy") : ((int)danger >= 1 ? (isCN ? "敌人" : "enemy") : (isCN ? "和平" : "peace"));
+                string threatStr = danger >= StoryDanger.High ? (isCN ? "强敌" : "strong enemy") : (danger >= StoryDanger.Low ? (isCN ? "敌人" : "enemy") : (isCN ? "和平" : "peace"));
                 result.Replace("{threat}", threatStr);
 
                 var pawn = map.mapPawns.FreeColonistsSpawned.RandomElementWithFallback();
