@@ -279,10 +279,10 @@ namespace LanviTro
                                 var flatPool = new string[] { "Praise", "Mock", "Tease", "Exclaim" };
                                 var rng = new System.Random(Guid.NewGuid().GetHashCode());
                                 string pickedCat = flatPool[rng.Next(flatPool.Length)];
-                                var pickedCol = LiveChatGameComponent.GetCategoryColor(pickedCat);
-                                var cc = Color.Lerp(Color.white, pickedCol, 0.3f);
+                                var pickedColor = LiveChatGameComponent.GetCategoryColor(pickedCat);
+                                var chatColor = Color.Lerp(Color.white, pickedColor, 0.3f);
                                 Log.Message($"[LanviTro] AI single line cat={pickedCat} (orig={category})");
-                                completedMessages.Enqueue(new ChatMessage(viewerName, cleaned, cc, true, false, null, pickedCat, false, viewerShortId));
+                                completedMessages.Enqueue(new ChatMessage(viewerName, cleaned, chatColor, true, false, null, pickedCat, false, viewerShortId));
                             }
                             
                             // The recovery notice is sent only if the cooldown notice (count 3 or
@@ -681,7 +681,7 @@ namespace LanviTro
             // Player2 locally running overrides all settings
             if (provider == LanviTroProvider.Player2 && player2LocalAvailable == true)
             {
-                return "http://localhost:4315/v1/chat/completions";
+                return Player2LocalUrl + "/v1/chat/completions";
             }
             
             // 如果用户自定义了 EndpointUrl，使用自定义地址
@@ -848,7 +848,7 @@ namespace LanviTro
             try
             {
                 // Step 1: check if local service is running
-                using (var healthWww = UnityWebRequest.Get("http://localhost:4315/v1/health"))
+                using (var healthWww = UnityWebRequest.Get(Player2LocalUrl + "/v1/health"))
                 {
                     healthWww.timeout = 2;
                     var op = healthWww.SendWebRequest();
@@ -865,7 +865,7 @@ namespace LanviTro
                 }
                 
                 // Step 2: authenticate with local service to get API key
-                using (var loginWww = new UnityWebRequest("http://localhost:4315/v1/login/web/" + Player2GameClientId, "POST"))
+                using (var loginWww = new UnityWebRequest(Player2LocalUrl + "/v1/login/web/" + Player2GameClientId, "POST"))
                 {
                     loginWww.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes("{}"));
                     loginWww.downloadHandler = new DownloadHandlerBuffer();
