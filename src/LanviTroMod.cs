@@ -500,8 +500,7 @@ namespace LanviTro
                 if (Widgets.ButtonText(btnPromptRect, "LanviTro_SavePrompt".Translate()))
                 {
                     LanviTroSettings.CustomSystemPrompt = customPromptBuffer;
-                    var write = LanviTroMod.Instance;
-                    write?.WriteSettings();
+                    LanviTroMod.Instance?.WriteSettings();
                     testResultText = "[OK] " + "LanviTro_PromptSaved".Translate();
                 }
 
@@ -512,8 +511,7 @@ namespace LanviTro
                 {
                     LanviTroSettings.CustomSystemPrompt = "";
                     customPromptBuffer = GameContextBuilder.BuildDefaultSystemPrompt();
-                    var write = LanviTroMod.Instance;
-                    write?.WriteSettings();
+                    LanviTroMod.Instance?.WriteSettings();
                     testResultText = "[OK] " + "LanviTro_PromptReset".Translate();
                 }
             }
@@ -963,13 +961,11 @@ namespace LanviTro
             // Frequency dropdown
             if (Widgets.ButtonText(new Rect(hx2, addRow.y + 2f, wFreq - 2f, 22f), newViewerFrequency.ToLabel()))
             {
-                // The menu lists every ViewerFrequency value. The local copy f gives each lambda
-                // its own value to assign.
+                // The menu lists every ViewerFrequency value.
                 var options = new List<FloatMenuOption>();
                 foreach (ViewerFrequency freq in Enum.GetValues(typeof(ViewerFrequency)))
                 {
-                    var f = freq;
-                    options.Add(new FloatMenuOption(f.ToLabel(), () => { newViewerFrequency = f; }, MenuOptionPriority.Default));
+                    options.Add(new FloatMenuOption(freq.ToLabel(), () => { newViewerFrequency = freq; }, MenuOptionPriority.Default));
                 }
                 Find.WindowStack.Add(new FloatMenu(options));
             }
@@ -1127,7 +1123,7 @@ namespace LanviTro
         /// appears as "Stargaze..". Types are cut at 6 characters with no tooltip, and
         /// personalities at 10 with a tooltip. An empty type or personality shows "-".
         /// </summary>
-        private void DrawViewerRow(Rect rowRect, string name, string shortId, string viewerType, ViewerFrequency frequency, string personality, float cName, float cId, float cType, float cFreq, float cPers, bool isCustom)
+        private void DrawViewerRow(Rect rowRect, string name, string shortId, string viewerType, ViewerFrequency frequency, string personality, float wName, float wId, float wType, float wFreq, float wPers, bool isCustom)
         {
             Text.Font = GameFont.Tiny;
 
@@ -1135,30 +1131,30 @@ namespace LanviTro
             GUI.color = isCustom ? new Color(0.9f, 0.85f, 0.5f) : new Color(0.7f, 0.7f, 0.7f);
             // Truncate name so it doesn't overflow
             string displayName = name.Length > 8 ? name.Substring(0, 8) + ".." : name;
-            var nameRect = new Rect(x, rowRect.y, cName - 4f, rowRect.height);
+            var nameRect = new Rect(x, rowRect.y, wName - 4f, rowRect.height);
             Widgets.Label(nameRect, displayName);
             if (name.Length > 8)
             {
                 TooltipHandler.TipRegion(nameRect, name);
             }
-            x += cName;
+            x += wName;
 
             GUI.color = new Color(0.5f, 0.5f, 0.5f);
-            Widgets.Label(new Rect(x, rowRect.y, cId, rowRect.height), shortId);
-            x += cId;
+            Widgets.Label(new Rect(x, rowRect.y, wId, rowRect.height), shortId);
+            x += wId;
 
             GUI.color = new Color(0.6f, 0.7f, 0.8f);
             string typeDisplay = !string.IsNullOrEmpty(viewerType) ? (viewerType.Length > 6 ? viewerType.Substring(0, 6) + ".." : viewerType) : "-";
-            Widgets.Label(new Rect(x, rowRect.y, cType, rowRect.height), typeDisplay);
-            x += cType;
+            Widgets.Label(new Rect(x, rowRect.y, wType, rowRect.height), typeDisplay);
+            x += wType;
 
             GUI.color = frequency.GetColor();
-            Widgets.Label(new Rect(x, rowRect.y, cFreq, rowRect.height), frequency.ToLabel());
-            x += cFreq;
+            Widgets.Label(new Rect(x, rowRect.y, wFreq, rowRect.height), frequency.ToLabel());
+            x += wFreq;
 
             GUI.color = new Color(0.45f, 0.55f, 0.65f);
             string pDisplay = !string.IsNullOrEmpty(personality) ? (personality.Length > 10 ? personality.Substring(0, 10) + ".." : personality) : "-";
-            var persRect = new Rect(x, rowRect.y, cPers - 4f, rowRect.height);
+            var persRect = new Rect(x, rowRect.y, wPers - 4f, rowRect.height);
             Widgets.Label(persRect, pDisplay);
             if (!string.IsNullOrEmpty(personality) && personality.Length > 10)
             {
