@@ -319,23 +319,23 @@ namespace LanviTro
         {
             // Returns the 48 px row height that the caller adds to the message offset, or 0 when
             // either task is null.
-            PKTask pt = StreamPKSystem.PlayerTask;
-            PKTask ot = StreamPKSystem.OpponentTask;
-            if (pt == null || ot == null) return 0f;
+            PKTask playerTask = StreamPKSystem.PlayerTask;
+            PKTask opponentTask = StreamPKSystem.OpponentTask;
+            if (playerTask == null || opponentTask == null) return 0f;
 
             // Each half bar is 18 px short of half the width to leave room around the VS box. For
-            // inRect.width 800: barPadX = 792, centerX = x + 396, halfBarW = 378. The left bar
+            // inRect.width 800: barWidth = 792, centerX = x + 396, halfBarW = 378. The left bar
             // spans x + 18 to x + 396, and the right bar spans x + 414 to x + 792.
-            float barPadX = inRect.width - 8; // bar width
+            float barWidth = inRect.width - 8;
             float rowH = 48f;
             float labelH = 16f;
-            float centerX = inRect.x + barPadX / 2f;
-            float halfBarW = barPadX / 2f - 18f;
+            float centerX = inRect.x + barWidth / 2f;
+            float halfBarW = barWidth / 2f - 18f;
             // Progress is clamped to 0–1 so a fill never runs past its bar.
-            float progressP = Mathf.Clamp01(pt.Progress);
-            float progressO = Mathf.Clamp01(ot.Progress);
+            float progressP = Mathf.Clamp01(playerTask.Progress);
+            float progressO = Mathf.Clamp01(opponentTask.Progress);
 
-            Rect bgRect = new Rect(inRect.x, y, barPadX, rowH);
+            Rect bgRect = new Rect(inRect.x, y, barWidth, rowH);
             Widgets.DrawBoxSolid(bgRect, new Color(0.06f, 0.06f, 0.1f, 0.85f * bgAlpha));
 
             // Task labels
@@ -344,7 +344,7 @@ namespace LanviTro
             GUI.color = new Color(0.6f, 0.8f, 1f, bgAlpha);
             // The player's task description goes on the left. The right label starts 20 px past
             // the centre and shows the opponent's name.
-            Widgets.Label(new Rect(inRect.x + 2f, y + 2f, halfBarW, labelH), pt.GetTaskDescription());
+            Widgets.Label(new Rect(inRect.x + 2f, y + 2f, halfBarW, labelH), playerTask.GetTaskDescription());
 
             Text.Anchor = TextAnchor.MiddleLeft;
             GUI.color = new Color(1f, 0.65f, 0.65f, bgAlpha);
@@ -353,8 +353,8 @@ namespace LanviTro
             // Progress bars with counts (no overlap with labels)
             float barY = y + 20f;
             float barH = 16f;
-            Color barCBlue = new Color(0.2f, 0.55f, 1f, 0.85f * bgAlpha);
-            Color barCRed = new Color(1f, 0.3f, 0.3f, 0.85f * bgAlpha);
+            Color blueBarColor = new Color(0.2f, 0.55f, 1f, 0.85f * bgAlpha);
+            Color redBarColor = new Color(1f, 0.3f, 0.3f, 0.85f * bgAlpha);
 
             // Player bar left
             Rect leftOuter = new Rect(centerX - halfBarW, barY, halfBarW, barH);
@@ -364,7 +364,7 @@ namespace LanviTro
             // starts 283.5 px into the bar.
             float leftFill = halfBarW * progressP;
             if (leftFill > 0)
-                Widgets.DrawBoxSolid(new Rect(leftOuter.x + (halfBarW - leftFill), leftOuter.y, leftFill, leftOuter.height), barCBlue);
+                Widgets.DrawBoxSolid(new Rect(leftOuter.x + (halfBarW - leftFill), leftOuter.y, leftFill, leftOuter.height), blueBarColor);
 
             // AI bar right
             Rect rightOuter = new Rect(centerX + 18f, barY, halfBarW, barH);
@@ -373,23 +373,23 @@ namespace LanviTro
             // outward, mirroring the player side.
             float rightFill = halfBarW * progressO;
             if (rightFill > 0)
-                Widgets.DrawBoxSolid(new Rect(rightOuter.x, rightOuter.y, rightFill, rightOuter.height), barCRed);
+                Widgets.DrawBoxSolid(new Rect(rightOuter.x, rightOuter.y, rightFill, rightOuter.height), redBarColor);
 
             // Counts on bars (but not covering task labels above)
             Text.Anchor = TextAnchor.MiddleCenter;
             GUI.color = new Color(0.8f, 0.9f, 1f, bgAlpha);
             // The counts are drawn centred over each bar as current/required, in the 16 px bar row
             // below the labels.
-            Widgets.Label(new Rect(leftOuter.x, barY + 1f, halfBarW, barH), $"{pt.currentCount}/{pt.requiredCount}");
+            Widgets.Label(new Rect(leftOuter.x, barY + 1f, halfBarW, barH), $"{playerTask.currentCount}/{playerTask.requiredCount}");
             GUI.color = new Color(1f, 0.8f, 0.8f, bgAlpha);
-            Widgets.Label(new Rect(rightOuter.x, barY + 1f, halfBarW, barH), $"{ot.currentCount}/{ot.requiredCount}");
+            Widgets.Label(new Rect(rightOuter.x, barY + 1f, halfBarW, barH), $"{opponentTask.currentCount}/{opponentTask.requiredCount}");
 
             // VS divider
             Text.Anchor = TextAnchor.MiddleCenter;
-            Color vsCDivBg = new Color(0.15f, 0.1f, 0.2f, 0.9f * bgAlpha);
+            Color vsBgColor = new Color(0.15f, 0.1f, 0.2f, 0.9f * bgAlpha);
             // The 32 px VS box is centred on centerX and is 4 px taller than the bars.
             Rect vsRect = new Rect(centerX - 16f, barY, 32f, barH + 4f);
-            Widgets.DrawBoxSolid(vsRect, vsCDivBg);
+            Widgets.DrawBoxSolid(vsRect, vsBgColor);
             GUI.color = new Color(1f, 1f, 1f, bgAlpha);
             // Shows days when any remain, otherwise hours, otherwise the player's RemainingTicks
             // divided by 60 with an "m" suffix. For example, 0 days, 0 hours and 1500 ticks gives
@@ -407,7 +407,7 @@ namespace LanviTro
 
             // The tooltip over the whole row gives both tasks with clamped progress as whole
             // percentages.
-            TooltipHandler.TipRegion(bgRect, $"[PK] 你: {pt.GetTaskDescription()} {progressP * 100f:F0}%\n对手({StreamPKSystem.OpponentName}): {ot.GetTaskDescription()} {progressO * 100f:F0}%");
+            TooltipHandler.TipRegion(bgRect, $"[PK] 你: {playerTask.GetTaskDescription()} {progressP * 100f:F0}%\n对手({StreamPKSystem.OpponentName}): {opponentTask.GetTaskDescription()} {progressO * 100f:F0}%");
 
             return rowH;
         }
@@ -493,10 +493,10 @@ namespace LanviTro
 
             // With inRect.width 800, the field is 800 − 12 − 84 = 704 px wide.
             float inputW = inRect.width - 12f - rightBtnW;
-            Rect inputRrect = new Rect(inRect.x, barY, inputW, 24f);
+            Rect inputRect = new Rect(inRect.x, barY, inputW, 24f);
 
             // Draw input field background
-            Widgets.DrawBoxSolid(inputRrect, new Color(0.1f, 0.1f, 0.12f, 0.8f * bgAlpha));
+            Widgets.DrawBoxSolid(inputRect, new Color(0.1f, 0.1f, 0.12f, 0.8f * bgAlpha));
 
             string playerName = LanviTroSettings.GetPlayerName();
 
@@ -515,13 +515,13 @@ namespace LanviTro
                 // The dim placeholder is drawn only while the field is empty, and under the field
                 // so the cursor renders above it.
                 GUI.color = new Color(0.5f, 0.5f, 0.5f, bgAlpha * 0.6f);
-                Widgets.Label(new Rect(inputRrect.x + 4f, inputRrect.y + 2f, inputRrect.width - 8f, inputRrect.height), hintText);
+                Widgets.Label(new Rect(inputRect.x + 4f, inputRect.y + 2f, inputRect.width - 8f, inputRect.height), hintText);
                 GUI.color = new Color(1f, 1f, 1f, bgAlpha);
             }
 
             // Store the input rect so WindowUpdate can check it next frame
             // This allows click-outside unfocus to work (input registers AFTER us in OnGUI, so we can't check in the same frame)
-            inputRectCachedValue = inputRrect;
+            inputRectCachedValue = inputRect;
             // The rect is in window-content coordinates, the same space WindowUpdate maps the
             // mouse into.
             inputRectCached = true;
@@ -529,7 +529,7 @@ namespace LanviTro
             bool wasFocused = GUI.GetNameOfFocusedControl() == "LanviTroInput";
 
             // Draw text field on top of hint
-            inputText = Widgets.TextField(inputRrect.ContractedBy(2f), inputText, 200);
+            inputText = Widgets.TextField(inputRect.ContractedBy(2f), inputText, 200);
 
             // Comparing focus before and after the TextField call detects a gain this frame, which
             // sets the flag. If the field still holds focus while the flag is false, for example
@@ -562,7 +562,7 @@ namespace LanviTro
             }
 
             // Cart button right of the input field
-            float cartBtnX = inputRrect.xMax + 2f;
+            float cartBtnX = inputRect.xMax + 2f;
             // The cart button sits 2 px right of the field, vertically centred in the 24 px row.
             // Gift follows after the gap, and send after both plus 2 px.
             float cartBtnY = barY + (24f - btnSize) / 2f;
