@@ -340,11 +340,11 @@ namespace LanviTro
                     float idleBase = 600f;
                     if (audienceSimulator != null)
                     {
-                        int a = Mathf.Max(1, audienceSimulator.GetDisplayAudience());
+                        int audience = Mathf.Max(1, audienceSimulator.GetDisplayAudience());
                         // Example: 150 viewers gives (150-1)/299 ≈ 0.498, so idleBase ≈ 600 - 520
                         // × 0.498 ≈ 341 ticks. 1 viewer stays at 600, and 300 or more is clamped
                         // to 80.
-                        idleBase = Mathf.Lerp(600f, 80f, Mathf.Clamp01((a - 1) / 299f));
+                        idleBase = Mathf.Lerp(600f, 80f, Mathf.Clamp01((audience - 1) / 299f));
                     }
                     // AI backpressure: when the rate limiter pushes back or a
                     // request is still in-flight, stretch the next idle so we
@@ -476,14 +476,14 @@ namespace LanviTro
             // A 30% blend toward the category colour keeps text light. For example, Praise (0.4,
             // 0.9, 0.4) becomes (0.82, 0.97, 0.82).
             Color color = Color.Lerp(Color.white, baseColor, 0.3f);
-            ViewerIdentity ev = GameContextBuilder.PickViewer();
+            ViewerIdentity viewer = GameContextBuilder.PickViewer();
 
             if (AIProviderManager.IsAIEnabled)
             {
                 bool aiSent = false;
                 if (AIProviderManager.IsAvailable)
                 {
-                    AIProviderManager.RequestMessageAs(ev, category, info.context);
+                    AIProviderManager.RequestMessageAs(viewer, category, info.context);
                     aiSent = true;
                 }
                 if (ShouldUseLocalTemplate(aiSent))
@@ -493,13 +493,13 @@ namespace LanviTro
                     string localCategory = RandomChatCategory();
                     Color localColor = Color.Lerp(Color.white, GetCategoryColor(localCategory), 0.3f);
                     string localMsg = LocalTemplateProvider.GetRandomMessage(info.eventType, info.context);
-                    AddMessage(new ChatMessage(ev.name, localMsg, localColor, false, false, null, localCategory, false, ev.ShortId));
+                    AddMessage(new ChatMessage(viewer.name, localMsg, localColor, false, false, null, localCategory, false, viewer.ShortId));
                 }
             }
             else
             {
                 string msg = LocalTemplateProvider.GetRandomMessage(info.eventType, info.context);
-                AddMessage(new ChatMessage(ev.name, msg, color, false, false, null, category, false, ev.ShortId));
+                AddMessage(new ChatMessage(viewer.name, msg, color, false, false, null, category, false, viewer.ShortId));
             }
 
             // Boost audience heat
@@ -528,7 +528,7 @@ namespace LanviTro
         /// </summary>
         private void GenerateSpamMessage()
         {
-            ViewerIdentity sv = GameContextBuilder.PickViewer();
+            ViewerIdentity viewer = GameContextBuilder.PickViewer();
             Color color = Color.Lerp(Color.white, new Color(0.6f, 0.6f, 0.6f), 0.3f);
 
             if (AIProviderManager.IsAIEnabled)
@@ -536,15 +536,15 @@ namespace LanviTro
                 bool aiSent = false;
                 if (AIProviderManager.IsAvailable)
                 {
-                    AIProviderManager.RequestMessageAs(sv, "Spam");
+                    AIProviderManager.RequestMessageAs(viewer, "Spam");
                     aiSent = true;
                 }
                 if (ShouldUseLocalTemplate(aiSent))
-                    AddLocalMessage(sv, "Spam", null, color);
+                    AddLocalMessage(viewer, "Spam", null, color);
             }
             else
             {
-                AddLocalMessage(sv, "Spam", null, color);
+                AddLocalMessage(viewer, "Spam", null, color);
                 TipEffectHandler.TriggerHeartBurst(1);
             }
         }
@@ -557,8 +557,7 @@ namespace LanviTro
         private void GenerateIdleChat()
         {
             // Mix of all categories for natural variety.
-            string[] cats = new[] { "Praise", "Mock", "Tease", "Exclaim" };
-            string category = cats[Rand.RangeInclusive(0, cats.Length - 1)];
+            string category = ChatCategories[Rand.RangeInclusive(0, ChatCategories.Length - 1)];
 
             Dictionary<string, string> context = new Dictionary<string, string>();
             Map map = Find.CurrentMap;
@@ -681,7 +680,7 @@ namespace LanviTro
             }
             // AI was bypassed (rate limit, no model, rejected). Always fire
             // so the user sees the chat stream rather than a dead-air gap.
-            return AIProviderManager.IsInCooldown || true;
+            return true;
         }
 
         /// <summary>
@@ -715,9 +714,9 @@ namespace LanviTro
             for (int i = 0; i < 3; i++)
             {
                 string msg = LocalTemplateProvider.GetRandomMessageForCategory("Greeting");
-                ViewerIdentity gv = GameContextBuilder.PickViewer();
+                ViewerIdentity viewer = GameContextBuilder.PickViewer();
                 Color color = Color.Lerp(Color.white, new Color(0.4f, 0.7f, 1f), 0.3f);
-                AddMessage(new ChatMessage(gv.name, msg, color, false, false, null, "Greeting", false, gv.ShortId));
+                AddMessage(new ChatMessage(viewer.name, msg, color, false, false, null, "Greeting", false, viewer.ShortId));
             }
         }
 
