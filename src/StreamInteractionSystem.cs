@@ -476,7 +476,7 @@ namespace LanviTro
             {
                 // Silver is only taken when a map edge entry cell can be found; otherwise the fan
                 // still leaves but nothing is removed.
-                var playerStart = RCellFinder.TryFindRandomPawnEntryCell(out IntVec3 cell, map, CellFinder.EdgeRoadChance_Friendly);
+                RCellFinder.TryFindRandomPawnEntryCell(out IntVec3 cell, map, CellFinder.EdgeRoadChance_Friendly);
                 if (cell.IsValid)
                 {
                     // Higher ranks take more: 10 to 30 silver times the rank's integer value plus
@@ -555,11 +555,11 @@ namespace LanviTro
             strategies.Shuffle();
 
             string result = null;
-            foreach (var strat in strategies)
+            foreach (var strategy in strategies)
             {
                 // The first non-null result wins and ends the loop, so exactly one strategy takes
                 // effect per event.
-                result = strat(map);
+                result = strategy(map);
                 if (result != null) break;
             }
 
@@ -602,14 +602,14 @@ namespace LanviTro
         /// </summary>
         private static string TryStartFire(Map map)
         {
-            var flamm = map.AllCells.Where(c =>
+            var flammableCells = map.AllCells.Where(c =>
                 c.Standable(map) && !c.Fogged(map) &&
                 FireUtility.ChanceToStartFireIn(c, map) > 0.1f)
                 .ToList();
 
-            if (flamm.Count == 0) return null;
+            if (flammableCells.Count == 0) return null;
 
-            var cell = flamm.RandomElement();
+            var cell = flammableCells.RandomElement();
             if (!FireUtility.TryStartFireIn(cell, map, Rand.Range(0.3f, 0.8f)))
                 return null;
 
@@ -667,22 +667,22 @@ namespace LanviTro
             if (food.Count == 0) return null;
 
             // 坏掉随机一批食物
-            var food1 = food.RandomElement();
+            var targetFood = food.RandomElement();
             // Destroys between 1 and a tenth of the stack, at least 1: a stack of 75 loses 1 to 7,
             // and a stack of 5 always loses 1.
-            int destroy = Math.Min(food1.stackCount,
-                Rand.RangeInclusive(1, Math.Max(1, food1.stackCount / 10)));
+            int destroy = Math.Min(targetFood.stackCount,
+                Rand.RangeInclusive(1, Math.Max(1, targetFood.stackCount / 10)));
             // When the count covers the whole stack the thing itself is destroyed instead of
             // splitting off all of it.
-            if (destroy >= food1.stackCount)
-                food1.Destroy(DestroyMode.Vanish);
+            if (destroy >= targetFood.stackCount)
+                targetFood.Destroy(DestroyMode.Vanish);
             else
-                food1.SplitOff(destroy).Destroy(DestroyMode.Vanish);
+                targetFood.SplitOff(destroy).Destroy(DestroyMode.Vanish);
 
             string[] messages = new[] {
-                $"黑粉在食物里下了手脚！{destroy}份{food1.LabelNoCount}被破坏了",
-                $"疑似黑粉投毒！{destroy}份{food1.LabelNoCount}变质了",
-                $"黑粉混入了殖民地！{destroy}份{food1.LabelNoCount}被污染无法食用"
+                $"黑粉在食物里下了手脚！{destroy}份{targetFood.LabelNoCount}被破坏了",
+                $"疑似黑粉投毒！{destroy}份{targetFood.LabelNoCount}变质了",
+                $"黑粉混入了殖民地！{destroy}份{targetFood.LabelNoCount}被污染无法食用"
             };
             return messages.RandomElement();
         }
@@ -800,9 +800,9 @@ namespace LanviTro
                 "发现可疑人员在殖民地附近徘徊"
             };
             string result = fallback.RandomElement();
-            var lcgc = LiveChatGameComponent.Instance;
-            if (lcgc == null) return result;
-            var simulator = lcgc.audienceSimulator;
+            var chatComponent = LiveChatGameComponent.Instance;
+            if (chatComponent == null) return result;
+            var simulator = chatComponent.audienceSimulator;
             if (simulator == null) return result;
             simulator.ModifyHeat(-0.1f);
             return result;
