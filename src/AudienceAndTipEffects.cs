@@ -9,6 +9,7 @@
  * profile whose messages, favor and tips promote it through ranks, posting a chat notice on each
  * step.
  */
+using System.Collections.Generic;
 using RimWorld;
 using UnityEngine;
 using Verse;
@@ -26,7 +27,7 @@ namespace LanviTro
     public static class TipEffectHandler
     {
         // 粒子列表
-        public static System.Collections.Generic.List<HeartParticle> heartParticles = new System.Collections.Generic.List<HeartParticle>();
+        public static List<HeartParticle> heartParticles = new List<HeartParticle>();
 
         /// <summary>
         /// 是否有激活的粒子特效（用于决定是否需要持续刷新 UI）
@@ -36,12 +37,12 @@ namespace LanviTro
         /// Each rocket entry draws a screen flash, rising text and flame trail until its duration
         /// runs out.
         /// </summary>
-        public static System.Collections.Generic.List<RocketEffect> rocketEffects = new System.Collections.Generic.List<RocketEffect>();
+        public static List<RocketEffect> rocketEffects = new List<RocketEffect>();
         /// <summary>
         /// Holds both spark bursts and flame trail pieces; a particle whose createdAt is in the
         /// future stays in the list undrawn until that time arrives.
         /// </summary>
-        public static System.Collections.Generic.List<FireworkParticle> fireworkParticles = new System.Collections.Generic.List<FireworkParticle>();
+        public static List<FireworkParticle> fireworkParticles = new List<FireworkParticle>();
 
         /// <summary>
         /// 触发爱心飘落特效
@@ -326,11 +327,11 @@ namespace LanviTro
                 else
                 {
                     // 烟花碎片：使用随机星形字符
-                    string[] slivers = new string[] { "✦", "✧", "★", "☆", "❋" };
+                    string[] starGlyphs = new string[] { "✦", "✧", "★", "☆", "❋" };
                     // A new star character is picked every frame, so each spark flickers between
                     // glyphs while it lives.
-                    string sliver = slivers[Rand.Range(0, slivers.Length)];
-                    GUI.Label(particleRect, sliver);
+                    string glyph = starGlyphs[Rand.Range(0, starGlyphs.Length)];
+                    GUI.Label(particleRect, glyph);
                 }
 
                 GUI.color = originalColor;
@@ -578,9 +579,9 @@ namespace LanviTro
 
             // 计算目标人数
             // 热度上限为 10，映射到额外的 0~200 人
-            float heatBonus = Mathf.RoundToInt(heatScore * 20); // 10 个热度对应 200 人
+            int heatBonus = Mathf.RoundToInt(heatScore * 20); // 10 个热度对应 200 人
             // heatBonus is heat times 20, rounded: heat 2.5 adds 50 viewers and heat 10 adds 200.
-            int target = baseAudience + (int)heatBonus;
+            int target = baseAudience + heatBonus;
 
             // 目标人数不低于 0
             target = Mathf.Max(target, 0);
@@ -590,15 +591,13 @@ namespace LanviTro
             {
                 // Rises by 1 to 3 per call without passing the target; with 40 current and a
                 // target of 41 it stops at 41.
-                int step = Mathf.Min(target, currentAudience + Rand.RangeInclusive(1, 3));
-                currentAudience = step;
+                currentAudience = Mathf.Min(target, currentAudience + Rand.RangeInclusive(1, 3));
             }
             else if (currentAudience > target)
             {
                 // Falls by 1 to 2 per call without going below the target, so a failure penalty or
                 // heat loss shows up gradually.
-                int step = Mathf.Max(target, currentAudience - Rand.RangeInclusive(1, 2));
-                currentAudience = step;
+                currentAudience = Mathf.Max(target, currentAudience - Rand.RangeInclusive(1, 2));
             }
         }
 
@@ -682,10 +681,10 @@ namespace LanviTro
             // 基础倍率：5 × (1 + 0.4 × 月份)
             float monthMultiplier = 1f + (gameMonths * 0.4f);
             // With gameMonths = 1 the multiplier is 1.4, giving 7 display viewers per base viewer.
-            float growthBarely = 5 * monthMultiplier;         // 5 * (1 + 0.4*月份)
+            float viewersPerBaseViewer = 5 * monthMultiplier;         // 5 * (1 + 0.4*月份)
 
             // 使用 baseAudience 作为增长趋势的锚点
-            float growthTrend = baseAudience * growthBarely;
+            float growthTrend = baseAudience * viewersPerBaseViewer;
 
             // 热度修正：最大 3.5 倍
             float heatMultiplier = 1f + HeatNormalized * 2.5f;
@@ -889,7 +888,7 @@ namespace LanviTro
         /// The working list the UI edits; each change is pushed into the viewer pool through
         /// SyncToViewerPool.
         /// </summary>
-        public static System.Collections.Generic.List<CustomViewerEntry> CustomViewers = new System.Collections.Generic.List<CustomViewerEntry>();
+        public static List<CustomViewerEntry> CustomViewers = new List<CustomViewerEntry>();
 
         /// <summary>
         /// Adding always appends, so the same name can be added more than once. A non-empty
@@ -981,7 +980,7 @@ namespace LanviTro
         /// </summary>
         private static string[] SplitFields(string line)
         {
-            var fields = new System.Collections.Generic.List<string>();
+            var fields = new List<string>();
             var field = new System.Text.StringBuilder();
             for (int c = 0; c < line.Length; c++)
             {
@@ -1047,7 +1046,7 @@ namespace LanviTro
             // work with; the pool is not synced here.
             if (Scribe.mode == LoadSaveMode.LoadingVars && CustomViewers == null)
             {
-                CustomViewers = new System.Collections.Generic.List<CustomViewerEntry>();
+                CustomViewers = new List<CustomViewerEntry>();
             }
         }
     }
