@@ -188,7 +188,6 @@ namespace LanviTro
                 return pool.PickViewer(false, false);
 
             // Fallback: generate username inline
-            UnityEngine.Color _;
             // Without a pool, for example before a world is loaded, a fresh name is generated each
             // call. The colour that UsernameGenerator outputs is discarded, and the identity is
             // marked regular with the fixed role "viewer".
