@@ -235,8 +235,8 @@ namespace LanviTro
             // hours so both sides get fresh PKTask instances sharing the same target, count and
             // start tick.
             var task = GenerateTaskForType(taskType, map);
-            playerTask = new PKTask(taskType, task.targetDef, task.requiredCount, task.durationTicks / PKCheckIntervalTicks);
-            opponentTask = new PKTask(taskType, task.targetDef, task.requiredCount, task.durationTicks / PKCheckIntervalTicks);
+            playerTask = new PKTask(taskType, task.targetDef, task.requiredCount, task.durationTicks / GenDate.TicksPerHour);
+            opponentTask = new PKTask(taskType, task.targetDef, task.requiredCount, task.durationTicks / GenDate.TicksPerHour);
             opponentTask.currentCount = 0;
 
             pkActive = true;
@@ -466,9 +466,9 @@ namespace LanviTro
             // neither side is marked completed or failed and the duel was not just resolved above.
             if (pkActive && pkStartTick + pkDurationTicks < Find.TickManager.TicksGame)
             {
-                bool pc = playerTask?.completed ?? false, pf = playerTask?.failed ?? false;
-                bool oc = opponentTask?.completed ?? false, of = opponentTask?.failed ?? false;
-                if (!pc && !pf && !oc && !of)
+                bool playerCompleted = playerTask?.completed ?? false, playerFailed = playerTask?.failed ?? false;
+                bool opponentCompleted = opponentTask?.completed ?? false, opponentFailed = opponentTask?.failed ?? false;
+                if (!playerCompleted && !playerFailed && !opponentCompleted && !opponentFailed)
                     OnPKTimeout();
             }
         }
@@ -541,9 +541,8 @@ namespace LanviTro
             LiveChatGameComponent.Instance?.audienceSimulator?.AddHeat(heatDelta);
 
             int goodwillReward = playerWon ? Rand.RangeInclusive(5, 15) : Rand.RangeInclusive(1, 5);
-            // The loss range reuses PKMinAudience as its lower bound, giving 20 to 50 silver,
-            // against 100 to 300 for a win.
-            int silverReward = playerWon ? Rand.RangeInclusive(100, 300) : Rand.RangeInclusive(PKMinAudience, 50);
+            // A loss gives 20 to 50 silver, against 100 to 300 for a win.
+            int silverReward = playerWon ? Rand.RangeInclusive(100, 300) : Rand.RangeInclusive(20, 50);
 
             if (opponentFaction != null && opponentFaction != Faction.OfPlayer)
             {
