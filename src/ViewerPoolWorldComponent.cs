@@ -13,7 +13,6 @@ using System.Linq;
 using RimWorld;
 using RimWorld.Planet;
 using Verse;
-using LanviTro;
 using UnityEngine;
 
 namespace LanviTro
@@ -287,7 +286,7 @@ namespace LanviTro
                 personality = (useChinese ? GameContextBuilder.PersonalityTypesCN : GameContextBuilder.PersonalityTypesEN).RandomElement();
             }
 
-            var identity = new ViewerIdentity
+            return new ViewerIdentity
             {
                 name = fanName,
                 shortId = ViewerIdentity.GenerateShortIdStatic(),
@@ -298,8 +297,6 @@ namespace LanviTro
                 isTransient = true,
                 firstSeenTick = Find.TickManager.TicksGame,
             };
-
-            return identity;
         }
 
         /// <summary>
@@ -431,11 +428,9 @@ namespace LanviTro
 
             // 回退到随机生成
             string name;
-            Color color;
-            int attempt;
-            for (attempt = 0; attempt < 10; attempt++)
+            for (int attempt = 0; attempt < 10; attempt++)
             {
-                name = UsernameGenerator.GenerateUsername(out color);
+                name = UsernameGenerator.GenerateUsername(out _);
                 if (!usedNames.Contains(name))
                 {
                     usedNames.Add(name);
@@ -445,7 +440,7 @@ namespace LanviTro
 
             // After ten clashes, a random suffix from 100 to 998 is appended and the result is
             // reserved without a further check.
-            name = UsernameGenerator.GenerateUsername(out color) + "_" + Rand.Range(100, 999);
+            name = UsernameGenerator.GenerateUsername(out _) + "_" + Rand.Range(100, 999);
             usedNames.Add(name);
             return name;
         }
