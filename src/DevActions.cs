@@ -274,10 +274,10 @@ namespace LanviTro
         [DebugAction("LanviTro", "热度拉满100% (Max Heat)", actionType = DebugActionType.Action)]
         public static void MaxHeat()
         {
-            var heat = LiveChatGameComponent.Instance?.audienceSimulator;
-            if (heat != null)
+            var simulator = LiveChatGameComponent.Instance?.audienceSimulator;
+            if (simulator != null)
             {
-                heat.heatScore = 5f;
+                simulator.heatScore = 5f;
                 Messages.Message("热度已设为100%", MessageTypeDefOf.PositiveEvent);
             }
         }
