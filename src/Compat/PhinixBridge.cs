@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using LanviTro;
 
 namespace LanviTro.Compat
 {
@@ -295,11 +294,10 @@ namespace LanviTro.Compat
         {
             // Case-insensitive substring test on the package id of each running mod. It does not
             // depend on the reflection probe.
-            var modId = PackageId;
             foreach (var mod in Verse.LoadedModManager.RunningModsListForReading)
             {
                 if (mod.PackageIdPlayerFacing != null &&
-                    mod.PackageIdPlayerFacing.IndexOf(modId, StringComparison.OrdinalIgnoreCase) >= 0)
+                    mod.PackageIdPlayerFacing.IndexOf(PackageId, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }
