@@ -256,10 +256,9 @@ namespace LanviTro
             if (!__result) return;
             if (!causedByMood) return;
 
-            Verse.AI.MentalStateHandler handler = __instance;
             // After a successful start, CurState holds the new state, so its pawn is the one
             // breaking.
-            Pawn pawn = handler.CurState?.pawn;
+            Pawn pawn = __instance.CurState?.pawn;
             if (pawn == null || pawn.Faction != Faction.OfPlayer)
             {
                 return;
@@ -406,13 +405,13 @@ namespace LanviTro
 
             // Only the currently viewed map is read, so switching to a map with different weather
             // also counts as a change.
-            WeatherDef w = map.weatherManager.CurWeatherPerceived;
-            if (lastWeather != null && w != lastWeather)
+            WeatherDef weather = map.weatherManager.CurWeatherPerceived;
+            if (lastWeather != null && weather != lastWeather)
             {
-                var context = new Dictionary<string, string>{{"weather", w.label ?? "???"}};
+                var context = new Dictionary<string, string>{{"weather", weather.label ?? "???"}};
                 LiveChatGameComponent.Instance?.OnGameEvent(new GameEventInfo(GameEventType.WeatherChanged, 0.2f, map, context));
             }
-            lastWeather = w;
+            lastWeather = weather;
 
             Season season = GenLocalDate.Season(map);
             if (lastSeason != Season.Undefined && season != lastSeason)

@@ -360,14 +360,14 @@ namespace LanviTro
             // A missing pawn key falls back to a generic colonist word; a missing event key leaves
             // an empty slot in the raid and default texts.
             string pawnName = context.ContainsKey("pawn") ? context["pawn"] : (isCN ? "殖民者" : "colonist");
-            string eventType2 = context.ContainsKey("event") ? context["event"] : "";
+            string eventLabel = context.ContainsKey("event") ? context["event"] : "";
 
             switch (eventType)
             {
                 case GameEventType.RaidStarted:
                     return isCN
-                        ? $"直播间突发袭击！{eventType2}来袭，殖民者奋起抵抗"
-                        : $"Raid on stream! {eventType2} attacking, colonists fighting back";
+                        ? $"直播间突发袭击！{eventLabel}来袭，殖民者奋起抵抗"
+                        : $"Raid on stream! {eventLabel} attacking, colonists fighting back";
 
                 case GameEventType.PawnDied:
                     return isCN
@@ -390,7 +390,7 @@ namespace LanviTro
                         : "Colony famine on stream! Emergency supplies needed";
 
                 default:
-                    return isCN ? $"直播间发生了{eventType2}事件" : $"Stream event: {eventType2}";
+                    return isCN ? $"直播间发生了{eventLabel}事件" : $"Stream event: {eventLabel}";
             }
         }
     }
