@@ -148,7 +148,7 @@ namespace LanviTro
                     // Copied to an array so that rng can index it.
                     Pawn[] pawnArray = pawns.ToArray();
                     Pawn targetPawn = pawnArray[rng.Next(pawnArray.Length)];
-                    username = GeneratePawnVariantTS(targetPawn, isCN, rng);
+                    username = GeneratePawnVariantThreadSafe(targetPawn, isCN, rng);
                     color = UserColors[rng.Next(UserColors.Length)];
                     if (factionBadge != null)
                     {
@@ -203,7 +203,7 @@ namespace LanviTro
         /// <summary>
         /// Mirror of GeneratePawnVariant that takes the variant and the number from rng.
         /// </summary>
-        private static string GeneratePawnVariantTS(Pawn pawn, bool isCN, System.Random rng)
+        private static string GeneratePawnVariantThreadSafe(Pawn pawn, bool isCN, System.Random rng)
         {
             string name = pawn.Name?.ToStringFull ?? "???";
             if (isCN)
