@@ -166,13 +166,13 @@ namespace LanviTro
 
             // Enums pass through an int so that one Scribe call serves both saving and loading.
             // Missing keys load as Normal and None.
-            int mt = (int)messageType;
-            Scribe_Values.Look(ref mt, "messageType", (int)ChatMessageType.Normal);
-            messageType = (ChatMessageType)mt;
+            int messageTypeIndex = (int)messageType;
+            Scribe_Values.Look(ref messageTypeIndex, "messageType", (int)ChatMessageType.Normal);
+            messageType = (ChatMessageType)messageTypeIndex;
 
-            int tt = (int)tipTier;
-            Scribe_Values.Look(ref tt, "tipTier", (int)TipTierType.None);
-            tipTier = (TipTierType)tt;
+            int tipTierIndex = (int)tipTier;
+            Scribe_Values.Look(ref tipTierIndex, "tipTier", (int)TipTierType.None);
+            tipTier = (TipTierType)tipTierIndex;
 
             // Color is stored as three channels under colorR, colorG and colorB. Alpha is not
             // saved and comes back as 1.

@@ -154,7 +154,7 @@ namespace LanviTro
             // the full amount is made and sent down the single-thing path.
             if (amount <= 0 || map == null) return;
             
-            var silver = ThingMaker.MakeThing(ThingDefOf.Silver) as Thing;
+            var silver = ThingMaker.MakeThing(ThingDefOf.Silver);
             silver.stackCount = amount;
             SafeDropThing(map, silver, nearCell);
         }
