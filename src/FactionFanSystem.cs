@@ -294,9 +294,9 @@ public static class FactionFanSystem
                         : new[] { "Run! Enemy here!", "Trash talk incoming", "Here to troll" };
                 fanMsg = fanGoodwillMessages.RandomElement();
             }
-            string u = UsernameGenerator.GenerateUsername(out var _);
+            string viewerName = UsernameGenerator.GenerateUsername(out var _);
             LiveChatGameComponent.Instance.AddMessage(new ChatMessage(
-                u, fanMsg, new Color(0.7f, 0.7f, 0.7f), false, false, null, null));
+                viewerName, fanMsg, new Color(0.7f, 0.7f, 0.7f), false, false, null, null));
         }
     }
 }
