@@ -46,8 +46,7 @@ namespace LanviTro
                 // that check comes first; ordinary viewers get no tag.
                 string tag = viewer.isStockCharacter ? "[PRESET]" : viewer.isUserCustom ? "[CUSTOM]" : "";
                 var label = $"{tag}{viewer.name} {viewer.ShortId} [{freqLabel}]";
-                var captured = viewer;
-                options.Add(new FloatMenuOption(label, () => TriggerTestMessage(captured)));
+                options.Add(new FloatMenuOption(label, () => TriggerTestMessage(viewer)));
             }
 
             // This only opens the menu; the message is sent later, when an option is clicked.

@@ -252,9 +252,8 @@ namespace LanviTro
                 x += nameW;
 
                 // 库存
-                int stock;
                 // A def missing from colonyItems shows stock 0 in red.
-                stock = (colonyItems != null && colonyItems.TryGetValue(thingDef, out int _s)) ? _s : 0;
+                int stock = (colonyItems != null && colonyItems.TryGetValue(thingDef, out int qty)) ? qty : 0;
                 GUI.color = stock > 0 ? new Color(0.5f, 0.8f, 0.5f) : Color.red;
                 Widgets.Label(new Rect(x, iy + 4, stockW, 20), $"x{stock}");
                 x += stockW;
@@ -325,8 +324,7 @@ namespace LanviTro
                 if (int.TryParse(kvp.Value, out count) && count > 0)
                 {
                     // 不超过库存
-                    int stock;
-                    stock = (colonyItems != null && colonyItems.TryGetValue(thingDef, out int _s)) ? _s : 0;
+                    int stock = (colonyItems != null && colonyItems.TryGetValue(thingDef, out int qty)) ? qty : 0;
                     // Mathf.Clamp caps at stock: with stock 0 the clamp gives 0, and the check
                     // below skips the def.
                     count = Mathf.Clamp(count, 1, stock);
