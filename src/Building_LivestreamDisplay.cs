@@ -44,7 +44,7 @@ namespace LanviTro
             // check skips the effect when the building has no map.
             if (LivestreamSalesManager.Instance?.isSelling == true && tickCounter % 300 == 0 && Map != null)
             {
-                RimWorld.FleckMaker.ThrowAirPuffUp(DrawPos, Map);
+                FleckMaker.ThrowAirPuffUp(DrawPos, Map);
             }
         }
 
@@ -68,8 +68,8 @@ namespace LanviTro
             var manager = LivestreamSalesManager.Instance;
             if (manager?.isSelling == true)
             {
-                baseStr += "\n" + Translator.Translate("LanviTro_CurrentlySelling");
-                baseStr += "\n" + TranslatorFormattedStringExtensions.Translate("LanviTro_ShippingFee", manager.CurrentShippingFee);
+                baseStr += "\n" + "LanviTro_CurrentlySelling".Translate();
+                baseStr += "\n" + "LanviTro_ShippingFee".Translate(manager.CurrentShippingFee);
                 baseStr += "\n" + $"上架商品: {manager.salesItems.Count}种";
             }
             else
