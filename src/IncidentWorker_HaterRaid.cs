@@ -72,7 +72,7 @@ namespace LanviTro
 
             string taunt = Rand.Element("主播退网！", "垃圾主播！", "还我血汗钱！", "假药害人！", "诈骗岛！");
 
-            string title = Translator.Translate("LanviTro_HaterRaidTitle");
+            string title = "LanviTro_HaterRaidTitle".Translate();
             string desc = "LanviTro_HaterRaidDesc".Translate(taunt);
             Find.LetterStack.ReceiveLetter(title, desc, LetterDefOf.ThreatBig, new LookTargets(raiders));
 
@@ -86,9 +86,9 @@ namespace LanviTro
                 // Five chat reactions are posted, two more than the fan incidents post.
                 for (int i = 0; i < 5; i++)
                 {
-                    string lines = Rand.Element("保护主播！", "黑粉滚粗！", "报警了！", "主播快跑", "弹幕护体！");
-                    string usr = UsernameGenerator.GenerateUsername(out _);
-                    LiveChatGameComponent.Instance.AddMessage(new ChatMessage(usr, lines,
+                    string reaction = Rand.Element("保护主播！", "黑粉滚粗！", "报警了！", "主播快跑", "弹幕护体！");
+                    string reactorName = UsernameGenerator.GenerateUsername(out _);
+                    LiveChatGameComponent.Instance.AddMessage(new ChatMessage(reactorName, reaction,
                         new UnityEngine.Color(0.8f, 0.8f, 0.8f), category: "Exclaim"));
                 }
             }

@@ -48,7 +48,7 @@ namespace LanviTro
             // Forms "viewerName(Full Name)" for the letter text.
             string displayName = viewerName + "(" + rimworldName + ")";
             Find.LetterStack.ReceiveLetter(
-                Translator.Translate("LanviTro_StalkerJoinTitle"),
+                "LanviTro_StalkerJoinTitle".Translate(),
                 "LanviTro_StalkerJoinDesc".Translate(displayName),
                 LetterDefOf.NeutralEvent,
                 new LookTargets(pawn));
@@ -62,9 +62,9 @@ namespace LanviTro
                     new UnityEngine.Color(1f, 0.6f, 0.3f), category: "Event"));
                 for (int i = 0; i < 3; i++)
                 {
-                    string lines = Rand.Element("这个观众有点可怕...", "私生饭？！", "主播快跑", "我感觉到危险了", "这个人的眼神不太对");
-                    string usr = UsernameGenerator.GenerateUsername(out _);
-                    LiveChatGameComponent.Instance.AddMessage(new ChatMessage(usr, lines,
+                    string reaction = Rand.Element("这个观众有点可怕...", "私生饭？！", "主播快跑", "我感觉到危险了", "这个人的眼神不太对");
+                    string reactorName = UsernameGenerator.GenerateUsername(out _);
+                    LiveChatGameComponent.Instance.AddMessage(new ChatMessage(reactorName, reaction,
                         new UnityEngine.Color(0.9f, 0.7f, 0.5f), category: "Exclaim"));
                 }
             }

@@ -77,7 +77,7 @@ namespace LanviTro
 
             // The letter shows "viewerName(Full Name)", the same format as the stalker letter.
             string displayName = viewerName + "(" + rimworldName + ")";
-            string title = Translator.Translate("LanviTro_TrueFanJoinTitle");
+            string title = "LanviTro_TrueFanJoinTitle".Translate();
             string desc = "LanviTro_TrueFanJoinDesc".Translate(displayName);
             Find.LetterStack.ReceiveLetter(title, desc, LetterDefOf.PositiveEvent, new LookTargets(pawn));
 
@@ -90,9 +90,9 @@ namespace LanviTro
                     new UnityEngine.Color(0.3f, 1f, 0.5f), category: "Event"));
                 for (int i = 0; i < 3; i++)
                 {
-                    string lines = Rand.Element("铁粉来了！", "这个观众太忠诚了", "主播终于被认可了", "这才是真爱粉", "欢迎铁粉！");
-                    string usr = UsernameGenerator.GenerateUsername(out _);
-                    LiveChatGameComponent.Instance.AddMessage(new ChatMessage(usr, lines,
+                    string reaction = Rand.Element("铁粉来了！", "这个观众太忠诚了", "主播终于被认可了", "这才是真爱粉", "欢迎铁粉！");
+                    string reactorName = UsernameGenerator.GenerateUsername(out _);
+                    LiveChatGameComponent.Instance.AddMessage(new ChatMessage(reactorName, reaction,
                         new UnityEngine.Color(0.6f, 0.8f, 0.6f), category: "Praise"));
                 }
             }
