@@ -144,8 +144,8 @@ namespace LanviTro
             
             // sync context level with settings
             GameContextBuilder.currentLevel = LanviTroSettings.AIContextLevel == 2
-                ? GameContextBuilder.ContextLevel.Full
-                : GameContextBuilder.ContextLevel.Compact;
+                ? GameContextBuilder.ContextLevel.Compact
+                : GameContextBuilder.ContextLevel.Full;
             
             // 告知 AI 弹幕发言人是谁，需生成符合该身份性格的留言
             string viewShortId = viewer?.ShortId ?? "#000";

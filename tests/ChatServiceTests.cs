@@ -17,8 +17,11 @@ namespace LanviTro.Tests
             using var service = host.StartChatService();
             try
             {
-                Assert.True(host.TickUntil(() => LiveChatGameComponent.Instance.messages.Any(m => m.isAI && m.text.Contains("colonists")), 4000));
-                Assert.Contains("3 colonists", service.LastUserPrompt);
+                Assert.True(host.TickUntil(() => LiveChatGameComponent.Instance.messages.Any(m => m.isAI && m.text.Contains("Colony wealth")), 4000));
+                Assert.Contains("Weather: ", service.LastUserPrompt); // AIContextLevel 0, the detailed default
+                LanviTroSettings.AIContextLevel = 2; // the compact choice
+                Assert.True(host.TickUntil(() => service.LastUserPrompt.Contains("3 colonists, wealth"), 4000));
+                Assert.DoesNotContain("Weather: ", service.LastUserPrompt);
                 // A message with "will" in it is no sickness.
                 Assert.True(host.TickUntil(() => AIProviderManager.IsAvailable, 2000));
                 Messages.Message("Everyone will rest tonight", RimWorld.MessageTypeDefOf.NeutralEvent);
@@ -26,7 +29,7 @@ namespace LanviTro.Tests
                 host.Map.dangerWatcher.DangerRating = StoryDanger.High; // as in a raid
                 Assert.Contains("Very dangerous!", GameContextBuilder.BuildContextPrompt());
             }
-            finally { LanviTroSettings.UseNetworkAPI = false; }
+            finally { LanviTroSettings.UseNetworkAPI = false; LanviTroSettings.AIContextLevel = 0; }
         }
 
         [Fact]
