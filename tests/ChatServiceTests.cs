@@ -46,7 +46,7 @@ namespace LanviTro.Tests
                 Assert.True(host.TickUntil(() => DrawnResult(host)?.StartsWith("[OK]") == true, 3000));
 
                 LanviTroSettings.APIKey = "wrong-key";
-                host.Tick(10); // the worker clears its busy flag just after the result
+                System.Threading.Thread.Sleep(500); // the worker thread clears its busy flag just after the result
                 Assert.True(host.Click("Test connection"));
                 Assert.True(host.TickUntil(() => DrawnResult(host)?.StartsWith("[FAIL] HTTP 401") == true, 3000), DrawnResult(host));
             }
